@@ -1,0 +1,22 @@
+using System.Drawing.Printing;
+using System.Runtime.CompilerServices;
+using System.Security.Permissions;
+using System.Windows.Forms;
+
+namespace msclr
+{
+	internal struct _detail_class
+	{
+		/// <summary>
+		/// The flags differ as non-null versus null, not by content.
+		/// </summary>
+		public static string _safe_true = dummy_struct.dummy_string;
+
+		public static string _safe_false = null;
+
+		public struct dummy_struct
+		{
+			public static readonly string dummy_string = "";
+		}
+	}
+}

@@ -1,0 +1,7 @@
+namespace RenneDor
+{
+	/// <summary>
+	/// hostWithPort carries host and port in one string.
+	/// </summary>
+	public delegate void OnOpeningConnectionHandler(HTTPDialog sender, string hostWithPort);
+}
