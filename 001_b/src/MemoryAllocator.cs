@@ -8,6 +8,15 @@ internal class MemoryAllocator
         Module1.HeapDestroy(m_hHeap);
     }
 
+    public static unsafe void* alloc_mem(int sessionId, uint size)
+    {
+        return null;
+    }
+
+    public static unsafe void free_mem(int sessionId, void* block)
+    {
+    }
+
     static unsafe void* m_hHeap = null;
     static int m_blockCount = 0;
 }

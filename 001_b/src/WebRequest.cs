@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using Pelvedor.WebMonitoring.Logger;
 
 /// <summary>
 /// Callback that sends the response status line and any extra headers for the given session.

@@ -12,7 +12,8 @@ namespace RenneDor
     /// </summary>
     public enum AuthenticationType
     {
-        basic, spnego, none, unknown
+        basic, spnego, none, unknown, Transparent,
+        None = none, NoAuthentication = none, BasicAuthentication = basic, IntegratedWindows = spnego, NEGOTIATE = spnego
     }
 
     /// <summary>

@@ -11,6 +11,7 @@ namespace RenneDor
 		/// logs the error in the error log, or a simple log.
 		/// </summary>
 		_Error = 1,
+		Error = _Error,
 
 		/// <summary>
 		/// logs the warning in the error log, or a simple log.

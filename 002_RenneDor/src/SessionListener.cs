@@ -9,7 +9,6 @@ using CommonDefinitions;
 
 namespace RenneDor
 {
-    public delegate void SessionBeginsHandler(Socket connectedSocket, bool isTransparent);
 
     public class MasterListener
     {

@@ -1,0 +1,8 @@
+namespace RenneDor
+{
+    using System;
+
+    public class ChainedNegotiateAuthenticatorWrapper : MarshalByRefObject
+    {
+    }
+}

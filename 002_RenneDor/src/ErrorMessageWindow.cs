@@ -1,0 +1,14 @@
+namespace RenneDor
+{
+    public class ErrorMessageWindow
+    {
+        public void InitializeWatcher(string userPagesPath)
+        {
+        }
+
+        public string GetContent(string userPagesPath)
+        {
+            return "";
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace LandeTroCertificateManager
+{
+    public class CryptoAPIUtility
+    {
+    }
+}

@@ -1,0 +1,11 @@
+namespace RenneDorCommons
+{
+    using System;
+
+    public static class NativeApiHelpers
+    {
+        public static void CloseHandle(IntPtr handle)
+        {
+        }
+    }
+}
