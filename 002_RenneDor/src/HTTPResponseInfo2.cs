@@ -5,9 +5,17 @@ namespace RenneDor
         public int statusCode;
         public bool isCachable;
 
+        // the status line as received
+        internal string statusLine;
+
         public HTTPResponseInfo2()
         {
             infoType = HTTPInfoType2.Response;
+        }
+
+        protected override string FirstLine()
+        {
+            return statusLine;
         }
     }
 }
