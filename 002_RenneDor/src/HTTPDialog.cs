@@ -2219,7 +2219,10 @@ namespace RenneDor
 			}
 
 			// change keep-alive status so that our connections are not kept
-			string keepAliveValue = requestDefinition.keepAlive ? "Keep-Alive" : "close";
+			// mended: a body without length ends only when the server closes, so the client connection must close then too
+			bool bodyEndsWithClose = !responseDefinition.keepAlive && !responseDefinition.isMessageChunked && !responseDefinition.headers.ContainsKey("Content-Length");
+			this.thisIsTheLastRequestFromClient |= bodyEndsWithClose;
+			string keepAliveValue = requestDefinition.keepAlive && !bodyEndsWithClose ? "Keep-Alive" : "close";
 			responseDefinition.ChangeOrRemoveHeader("Proxy-Connection", "Proxy-Connection", keepAliveValue);
 			responseDefinition.ChangeOrRemoveHeader("Connection", "Connection", keepAliveValue);
 
