@@ -158,7 +158,7 @@ namespace RenneDor
                 configChangeDetector.Path = Path.Combine(Environment.CurrentDirectory, "Data");
                 configFilePath = Path.Combine(System.Environment.CurrentDirectory, configFilePath);
                 userPagesPath = Path.Combine(System.Environment.CurrentDirectory, userPagesPath);
-                logDataChangeDetector.Path = System.Environment.CurrentDirectory + @"\";
+                logDataChangeDetector.Path = System.Environment.CurrentDirectory + Path.DirectorySeparatorChar;
             }
             else
             {
@@ -179,6 +179,14 @@ namespace RenneDor
             configChangeDetector.NotifyFilter = NotifyFilters.Size | NotifyFilters.LastWrite | NotifyFilters.CreationTime;
             configChangeDetector.Changed += configChangeDetector_Changed;
             configChangeDetector.EnableRaisingEvents = true;
+
+            // The data log is on while the file named by the ProxyMonitorLogDataFileName setting
+            // stands in the running folder.
+            logDataChangeDetector.Filter = this.LOG_DATA_FILE_NAME;
+            logDataChangeDetector.Created += logDataChangeDetector_Changed;
+            logDataChangeDetector.Deleted += logDataChangeDetector_Changed;
+            logDataChangeDetector.EnableRaisingEvents = true;
+            logDataChangeDetector_Changed(null, null);
 
             // The handler is called directly with null arguments to do the first load. Because
             // configMD5 starts empty, any readable file counts as changed and starts the proxy.
@@ -310,6 +318,12 @@ namespace RenneDor
             }
 
             return true;
+        }
+
+        private void logDataChangeDetector_Changed(object sender, FileSystemEventArgs e)
+        {
+            Log.enableLogData = File.Exists(Path.Combine(logDataChangeDetector.Path, this.LOG_DATA_FILE_NAME));
+            Log.LogInfo(LogLevel.Info, "Data logging is {0}", Log.enableLogData ? "on" : "off");
         }
 
         // When the config file has changed, reset the server
