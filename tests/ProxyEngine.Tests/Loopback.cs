@@ -82,6 +82,8 @@ namespace ProxyEngine.Tests
 
         public void WriteConfiguration(string configElements, int port = 0)
         {
+            // Mono's watcher can miss a second write within the same second as the first.
+            if (process != null) Thread.Sleep(2000);
             File.WriteAllText(Path.Combine(Folder, "Data", "ProxyConfiguration.xml"), "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<ProxyConfiguration>\n" +
                 "<ProxyInterface>127.0.0.1</ProxyInterface><PortNumber>" + (port == 0 ? Port : port) + "</PortNumber>" + configElements + "\n</ProxyConfiguration>\n");
         }
