@@ -443,6 +443,7 @@ namespace RenneDor
 			requestDefinition.serverPort = 443;
 			requestDefinition.serverName = clientSocket.RemoteServerAddress;
 			requestDefinition.httpQuery = requestDefinition.serverName + ":" + requestDefinition.serverPort;
+			requestDefinition.method = "CONNECT"; // mended: a null method failed the POST/PUT check of ProcessDataFromClient
 
 			requestDefinition.headers.Add("URL", requestDefinition.httpQuery);
 		}
