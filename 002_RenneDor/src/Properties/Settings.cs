@@ -22,6 +22,16 @@ namespace ProxyEngine.Properties
             get { return (bool)this["ProxyMonitorDisableFilter"]; }
         }
 
+        /// <summary>
+        /// The web filter (an IHttpFilter class, "type, assembly") Module1.aiu loads; empty for none.
+        /// </summary>
+        [ApplicationScopedSetting]
+        [DefaultSettingValue("")]
+        public string ProxyMonitorFilter
+        {
+            get { return (string)this["ProxyMonitorFilter"]; }
+        }
+
         [ApplicationScopedSetting]
         [DefaultSettingValue("ProxyConfiguration.xml")]
         public string ProxyMonitorConfigurationFileName
