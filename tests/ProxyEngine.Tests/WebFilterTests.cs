@@ -77,8 +77,11 @@ namespace ProxyEngine.Tests
                     File.Copy(file, target);
                 }
                 string config = Path.Combine(Folder, "ProxyEngine.exe.config");
-                File.WriteAllText(config, System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(config),
-                    "(\"ProxyMonitorDisableFilter\".*?<value>)[^<]*(.*\\n.*\"ProxyMonitorFilter\".*?<value>)[^<]*", "${1}" + disabled + "${2}" + filter));
+                var settings = System.Xml.Linq.XDocument.Load(config);
+                foreach (var setting in settings.Descendants("setting"))
+                    if ((string)setting.Attribute("name") == "ProxyMonitorDisableFilter") setting.Element("value").Value = disabled.ToString();
+                    else if ((string)setting.Attribute("name") == "ProxyMonitorFilter") setting.Element("value").Value = filter;
+                settings.Save(config);
                 File.WriteAllText(Path.Combine(Folder, "Data", "BlockedHosts.txt"), blockedHosts);
                 File.WriteAllText(Path.Combine(Folder, "Data", "ProxyConfiguration.xml"), "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<ProxyConfiguration>\n" +
                     "<ProxyInterface>127.0.0.1</ProxyInterface><PortNumber>" + Port + "</PortNumber>\n</ProxyConfiguration>\n");
@@ -126,7 +129,7 @@ namespace ProxyEngine.Tests
                 Assert.Empty(origin.Requests);
 
                 Assert.Contains("hello", Get(proxy, "127.0.0.1", origin.Port, "/b"));
-                Assert.Contains("GET 127.0.0.1 /b 200 ", proxy.Log("filter.log", "/b 200"));
+                Assert.Contains("GET 127.0.0.1 http://127.0.0.1:" + origin.Port + "/b 200 ", proxy.Log("filter.log", "/b 200"));
             }
         }
 
@@ -150,9 +153,16 @@ namespace ProxyEngine.Tests
             using (var origin = new Origin("hello"))
             using (var proxy = new FilteredProxy(typeof(ErrorFilter).AssemblyQualifiedName))
             {
-                Assert.Null(Get(proxy, "127.0.0.1", origin.Port, "/a"));
+                // the client is not answered (its connection closes once waitForPipeMessagesToBeSentTimeout has passed)
+                using (var client = new System.Net.Sockets.TcpClient("127.0.0.1", proxy.Port))
+                {
+                    byte[] request = System.Text.Encoding.ASCII.GetBytes("GET http://127.0.0.1:" + origin.Port + "/a HTTP/1.1\r\nHost: 127.0.0.1:" + origin.Port + "\r\n\r\n");
+                    client.GetStream().Write(request, 0, request.Length);
+                    Assert.Equal("405", proxy.Log("error.txt", "405"));
+                    Assert.Equal(0, client.Available);
+                }
                 Assert.Empty(origin.Requests);
-                Assert.Equal("405", proxy.Log("error.txt", "405"));
+                Assert.Contains("THIS dialog will be aborted", proxy.Log("logs.txt", "Session destroyed"));
                 Assert.Contains("There are still 0 sessions left", proxy.Log("logs.txt", "There are still 0 sessions left"));
             }
         }
