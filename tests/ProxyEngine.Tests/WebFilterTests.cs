@@ -6,16 +6,17 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Xunit;
+using static HttpFilterFlags;
 
 namespace ProxyEngine.Tests
 {
-    /// <summary>A filter written for the tests: rewrites a header and the URL, and routes to the port in X-Route-To.</summary>
+    /// <summary>A test filter: rewrites a header and the URL, routes to the port in X-Route-To.</summary>
     public class RewritingFilter : IHttpFilter
     {
-        public uint GetFilterVersion(out uint wpxFlags) { wpxFlags = HttpFilterFlags.WPX_NOTIFY_ROUTING; return HttpFilterFlags.SF_NOTIFY_PREPROC_HEADERS; }
+        public uint GetFilterVersion(out uint wpxFlags) { wpxFlags = WPX_NOTIFY_ROUTING; return SF_NOTIFY_PREPROC_HEADERS; }
         public uint HttpFilterProc(IntPtr pfc, uint notificationType, object notification)
         {
-            if (notificationType == HttpFilterFlags.SF_NOTIFY_PREPROC_HEADERS)
+            if (notificationType == SF_NOTIFY_PREPROC_HEADERS)
             {
                 Module1.SetHeader(pfc, "X-Filter", "rewritten");
                 Module1.SetHeader(pfc, "URL", "/rewritten");
@@ -25,24 +26,24 @@ namespace ProxyEngine.Tests
                 routing.Server = "127.0.0.1";
                 routing.Port = int.Parse(Module1.GetHeader(pfc, "X-Route-To"));
             }
-            return HttpFilterFlags.SF_STATUS_REQ_NEXT_NOTIFICATION;
+            return SF_STATUS_REQ_NEXT_NOTIFICATION;
         }
         public void TerminateFilter() { }
     }
 
-    /// <summary>A filter written for the tests: answers "error" with code 5, and at the session's end writes the code the session recorded.</summary>
+    /// <summary>A test filter: answers "error" with code 5; at the session's end writes the code the session recorded.</summary>
     public class ErrorFilter : IHttpFilter
     {
-        public uint GetFilterVersion(out uint wpxFlags) { wpxFlags = 0; return HttpFilterFlags.SF_NOTIFY_PREPROC_HEADERS | HttpFilterFlags.SF_NOTIFY_END_OF_NET_SESSION; }
+        public uint GetFilterVersion(out uint wpxFlags) { wpxFlags = 0; return SF_NOTIFY_PREPROC_HEADERS | SF_NOTIFY_END_OF_NET_SESSION; }
         public uint HttpFilterProc(IntPtr pfc, uint notificationType, object notification)
         {
-            if (notificationType == HttpFilterFlags.SF_NOTIFY_END_OF_NET_SESSION)
+            if (notificationType == SF_NOTIFY_END_OF_NET_SESSION)
             {
                 File.WriteAllText("Logs/error.txt", RenneDor.ProxyMonitor.webFilter.GetLastErrorCode(Marshal.ReadInt32(pfc, 12)).ToString());
-                return HttpFilterFlags.SF_STATUS_REQ_NEXT_NOTIFICATION;
+                return SF_STATUS_REQ_NEXT_NOTIFICATION;
             }
             Module1.SetLastError(5);
-            return HttpFilterFlags.SF_STATUS_REQ_ERROR;
+            return SF_STATUS_REQ_ERROR;
         }
         public void TerminateFilter() { }
     }
@@ -51,7 +52,7 @@ namespace ProxyEngine.Tests
     class ScriptFilter : IHttpFilter
     {
         public uint Flags;
-        public Func<IntPtr, uint, uint> Answer = (pfc, type) => HttpFilterFlags.SF_STATUS_REQ_NEXT_NOTIFICATION;
+        public Func<IntPtr, uint, uint> Answer = (pfc, type) => SF_STATUS_REQ_NEXT_NOTIFICATION;
         public readonly List<uint> Seen = new List<uint>();
         public uint GetFilterVersion(out uint wpxFlags) { wpxFlags = 0; return Flags; }
         public uint HttpFilterProc(IntPtr pfc, uint notificationType, object notification) { Seen.Add(notificationType); return Answer(pfc, notificationType); }
@@ -186,22 +187,22 @@ namespace ProxyEngine.Tests
         [Fact]
         public void ConvertResultMapsTheFilterAnswers()
         {
-            var filter = new ScriptFilter { Flags = HttpFilterFlags.SF_NOTIFY_PREPROC_HEADERS };
+            var filter = new ScriptFilter { Flags = SF_NOTIFY_PREPROC_HEADERS };
             Module1.Load(filter);
             var webFilter = new WebFilterInterface(false);
             try
             {
                 WebFilterInterface.GetOrAddSession(7);
-                Assert.Equal(0, webFilter.ConvertResult(7, (int)HttpFilterFlags.SF_STATUS_REQ_NEXT_NOTIFICATION));
-                Assert.Equal(1, webFilter.ConvertResult(7, (int)HttpFilterFlags.SF_STATUS_REQ_FINISHED));
+                Assert.Equal(0, webFilter.ConvertResult(7, (int)SF_STATUS_REQ_NEXT_NOTIFICATION));
+                Assert.Equal(1, webFilter.ConvertResult(7, (int)SF_STATUS_REQ_FINISHED));
                 Module1.SetLastError(5);
-                Assert.Equal(2, webFilter.ConvertResult(7, (int)HttpFilterFlags.SF_STATUS_REQ_ERROR));
+                Assert.Equal(2, webFilter.ConvertResult(7, (int)SF_STATUS_REQ_ERROR));
                 Assert.Equal(405, webFilter.GetLastErrorCode(7));
                 Module1.SetLastError(31);
-                Assert.Equal(2, webFilter.ConvertResult(7, (int)HttpFilterFlags.SF_STATUS_REQ_ERROR));
+                Assert.Equal(2, webFilter.ConvertResult(7, (int)SF_STATUS_REQ_ERROR));
                 Assert.Equal(500, webFilter.GetLastErrorCode(7));
                 // "handled" stops the filter for the request and ends the session
-                Assert.Equal(3, webFilter.ConvertResult(7, (int)HttpFilterFlags.SF_STATUS_REQ_HANDLED_NOTIFICATION));
+                Assert.Equal(3, webFilter.ConvertResult(7, (int)SF_STATUS_REQ_HANDLED_NOTIFICATION));
                 Assert.Null(WebFilterInterface.GetSession(7));
             }
             finally { webFilter.Dispose(); }
@@ -210,16 +211,16 @@ namespace ProxyEngine.Tests
         [Fact]
         public void NotificationsAndMemoryFollowTheSession()
         {
-            var filter = new ScriptFilter { Flags = HttpFilterFlags.SF_NOTIFY_PREPROC_HEADERS | HttpFilterFlags.SF_NOTIFY_END_OF_REQUEST };
+            var filter = new ScriptFilter { Flags = SF_NOTIFY_PREPROC_HEADERS | SF_NOTIFY_END_OF_REQUEST };
             // the filter takes a block for the session and two for the request, then disables PREPROC_HEADERS for the session
             filter.Answer = (pfc, type) =>
             {
-                if (type == HttpFilterFlags.SF_NOTIFY_PREPROC_HEADERS)
+                if (type == SF_NOTIFY_PREPROC_HEADERS)
                 {
                     Module1.AllocMem(pfc, 16, 0); Module1.AllocMem(pfc, 16, 1); Module1.AllocMem(pfc, 16, 1);
-                    Module1.DisableNotifications(pfc, HttpFilterFlags.SF_NOTIFY_PREPROC_HEADERS);
+                    Module1.DisableNotifications(pfc, SF_NOTIFY_PREPROC_HEADERS);
                 }
-                return HttpFilterFlags.SF_STATUS_REQ_NEXT_NOTIFICATION;
+                return SF_STATUS_REQ_NEXT_NOTIFICATION;
             };
             Module1.Load(filter);
             var webFilter = new WebFilterInterface(false);
@@ -233,7 +234,7 @@ namespace ProxyEngine.Tests
                 webFilter.OnBeginRequest(8, ref headers, null, ref overrideHeaders);
                 webFilter.OnReadRawData(8, ref data, ref size); // not asked for
                 webFilter.OnBeginRequest(8, ref headers, null, ref overrideHeaders); // disabled
-                Assert.Equal(new[] { HttpFilterFlags.SF_NOTIFY_PREPROC_HEADERS }, filter.Seen);
+                Assert.Equal(new[] { SF_NOTIFY_PREPROC_HEADERS }, filter.Seen);
                 Assert.Equal(before + 3, Blocks());
                 webFilter.OnEndRequest(8);
                 Assert.Equal(before + 1, Blocks());
