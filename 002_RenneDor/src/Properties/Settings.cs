@@ -75,7 +75,7 @@ namespace ProxyEngine.Properties
         }
 
         [ApplicationScopedSetting]
-        [DefaultSettingValue("30000")]
+        [DefaultSettingValue("100")]
         public int waitForPipeMessagesToBeSentTimeout
         {
             get { return (int)this["waitForPipeMessagesToBeSentTimeout"]; }
