@@ -570,6 +570,7 @@ namespace RenneDor
 							string _400 = "HTTP/1.1 403 Forbidden\r\nVia: 1.1 LANDETRO WebMonitor Proxy\r\nPragma: no-cache\r\nCache-Control: no-cache\r\nConnection: close\r\n\r\nThe request is not properly formatted";
 							this.SendDataToClient(_400);
 
+							this.thisIsTheLastRequestFromClient = true; // mended: the answer says Connection: close, so the session must close after it
 							this.StopDialog(true);
 
 							Log.LogInfoID(LogLevel.Info, dialogID, "The request line was not properly formatted, and was refused with 400 response code.");
@@ -586,6 +587,7 @@ namespace RenneDor
 											"The method was not accepted by the proxy. The administrator of the network could correctly guide you to access the desired page.";
 							this.SendDataToClient(_405);
 
+							this.thisIsTheLastRequestFromClient = true; // mended: the answer says Connection: close
 							this.StopDialog(true);
 
 							Log.LogInfoID(LogLevel.Info, dialogID, "The method was not accepted by the proxy.");
@@ -606,6 +608,7 @@ namespace RenneDor
 								string _400 = "HTTP/1.1 400 Bad Request\r\nVia: 1.1 LANDETRO WebMonitor Proxy\r\nPragma: no-cache\r\nCache-Control: no-cache\r\nConnection: close\r\n\r\nThe request could not be understood by the proxy.";
 								this.SendDataToClient(_400);
 
+								this.thisIsTheLastRequestFromClient = true; // mended: the answer says Connection: close
 								this.StopDialog(true);
 
 								Log.LogInfoID(LogLevel.Info, dialogID, "The request could not be understood.");

@@ -765,10 +765,11 @@ namespace RenneDor
                     return length > 0 ? false : true;
                 }
 
-                stream.BeginWrite(data, 0, length, new AsyncCallback(SendDataDone), state);
-
+                // mended: counted before the write starts; a write done at once was uncounted first and left noPacketsOnPipe reset, so Close waited its 4 s
                 Interlocked.Increment(ref numberOfPacketsOnPipe);
                 noPacketsOnPipe.Reset();
+                stream.BeginWrite(data, 0, length, new AsyncCallback(SendDataDone), state);
+
                 while (numberOfPacketsOnPipe > maximumNumberOfPacketsOnPipe)
                 {
                     Thread.Sleep(10);

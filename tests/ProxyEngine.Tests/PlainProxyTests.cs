@@ -69,7 +69,8 @@ namespace ProxyEngine.Tests
             {
                 Func<string, string> send = raw => Loopback.Send(proxy.Port, raw)[0];
                 Assert.StartsWith("HTTP/1.1 400", send("GARBAGE\r\n\r\n"));
-                Assert.StartsWith("HTTP/1.1 405", send("FOO http://127.0.0.1/ HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n"));
+                // the answer has no length: the proxy must close the connection after it
+                Assert.EndsWith("desired page.", Loopback.Curl("-i -x http://127.0.0.1:" + proxy.Port + " -X FOO http://127.0.0.1:1/"));
                 Assert.StartsWith("HTTP/1.0 404 NOT FOUND (Proxy loop detected)", send("GET http://127.0.0.1:" + proxy.Port + "/ HTTP/1.1\r\n\r\n"));
                 Assert.StartsWith("HTTP/1.1 200 OK", send("GET http://ms_proxy_auth_query/ HTTP/1.1\r\n\r\n"));
 
