@@ -32,8 +32,9 @@ namespace ProxyEngine.Tests
                 Assert.StartsWith("GET /a HTTP/1.1", origin.Requests[0]);
                 Assert.StartsWith("POST /b HTTP/1.1", origin.Requests[1]);
 
-                string curl = Loopback.Curl("-x http://127.0.0.1:" + proxy.Port + " -d x=1234 " + url + "/c");
-                Assert.Equal("echo:x=1234", curl);
+                // curl sends its second request on the same connection
+                string proxyOption = " -x http://127.0.0.1:" + proxy.Port + " ";
+                Assert.Equal("helloecho:x=1234", Loopback.Curl(proxyOption + url + "/c --next" + proxyOption + "-d x=1234 " + url + "/d"));
             }
         }
 
@@ -80,13 +81,18 @@ namespace ProxyEngine.Tests
             }
         }
 
+        static HTTPRequestInfo2 Parse(string raw, out byte[] remaining, out RequestParseResult result)
+        {
+            return HTTPParser2.ParseRequest(Bytes(raw), raw.Length, out remaining, false, out result);
+        }
+
         [Fact]
         public void ParserSplitsChunkedAndPipelinedRequests()
         {
             byte[] remaining;
             RequestParseResult result;
             string first = "POST /up?x=1 HTTP/1.1\r\nHost: example.org:8080\r\nTransfer-Encoding: chunked\r\n\r\n3\r\nabc\r\n0\r\n\r\n";
-            HTTPRequestInfo2 request = HTTPParser2.ParseRequest(Bytes(first + "GET /next HTTP/1.1\r\n"), first.Length + 20, out remaining, false, out result);
+            HTTPRequestInfo2 request = Parse(first + "GET /next HTTP/1.1\r\n", out remaining, out result);
 
             Assert.Equal(RequestParseResult.Success, result);
             Assert.True(request.isMessageBodyFound && request.isMessageChunked && request.keepAlive);
@@ -97,10 +103,16 @@ namespace ProxyEngine.Tests
 
             // the next request is incomplete until its empty line; a bad line and an unknown method are refused
             Assert.False(HTTPParser2.ParseRequest(remaining, remaining.Length, out remaining, false, out result).isMessageBodyFound);
-            Assert.Null(HTTPParser2.ParseRequest(Bytes("GET /\r\n\r\n"), 9, out remaining, false, out result));
+            Assert.Null(Parse("GET /\r\n\r\n", out remaining, out result));
             Assert.Equal(RequestParseResult.BadRequest, result);
-            HTTPParser2.ParseRequest(Bytes("BREW / HTTP/1.1\r\nHost: a\r\n\r\n"), 28, out remaining, false, out result);
+            Parse("BREW / HTTP/1.1\r\nHost: a\r\n\r\n", out remaining, out result);
             Assert.Equal(RequestParseResult.MethodNotAllowed, result);
+
+            // ftp:// with credentials, CONNECT host:port
+            request = Parse("GET ftp://u:p@files.example/pub HTTP/1.1\r\n\r\n", out remaining, out result);
+            Assert.True(request.isFtpRequest && request.serverName == "files.example" && request.serverPort == 21);
+            request = Parse("CONNECT files.example:8443 HTTP/1.1\r\n\r\n", out remaining, out result);
+            Assert.True(request.isHTTPSRequest && request.serverName == "files.example" && request.serverPort == 8443);
         }
 
         [Fact]
@@ -109,7 +121,7 @@ namespace ProxyEngine.Tests
             byte[] remaining;
             RequestParseResult result;
             string raw = "GET http://example.org/a HTTP/1.0\r\nHost: example.org\r\nProxy-Connection: keep-alive\r\nPragma: no-cache\r\nProxy-Authorization: Basic eA==\r\n\r\n";
-            HTTPRequestInfo2 request = HTTPParser2.ParseRequest(Bytes(raw), raw.Length, out remaining, false, out result);
+            HTTPRequestInfo2 request = Parse(raw, out remaining, out result);
 
             Assert.True(request.keepAlive && request.requestCacheOptions.NoCache);
             Assert.Equal("http://example.org/a", request.headers["URL"]);
