@@ -443,7 +443,7 @@ namespace RenneDor
 			requestDefinition.serverPort = 443;
 			requestDefinition.serverName = clientSocket.RemoteServerAddress;
 			requestDefinition.httpQuery = requestDefinition.serverName + ":" + requestDefinition.serverPort;
-			requestDefinition.method = "CONNECT"; // mended: a null method failed the POST/PUT check of ProcessDataFromClient
+			requestDefinition.method = "CONNECT";
 
 			requestDefinition.headers.Add("URL", requestDefinition.httpQuery);
 		}
