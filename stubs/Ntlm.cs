@@ -21,6 +21,7 @@ namespace Stubs
         public const uint NegotiateNtlm = 0x00000200;
         public const uint NegotiateAlwaysSign = 0x00008000;
         public const uint TargetTypeDomain = 0x00010000;
+        public const uint ExtendedSessionSecurity = 0x00080000;
         public const uint NegotiateTargetInfo = 0x00800000;
 
         private static readonly byte[] Signature = Encoding.ASCII.GetBytes("NTLMSSP\0");
@@ -39,12 +40,15 @@ namespace Stubs
             return negotiate.Length >= 16 ? BitConverter.ToUInt32(negotiate, 12) : NegotiateOem;
         }
 
-        /// <summary>A type 2 message: the server challenge, the target (domain) name and a target info list naming it.</summary>
+        /// <summary>
+        /// A type 2 message: the server challenge, the target (domain) name and a target info list naming it.
+        /// Extended session security, when the client asks for it, makes curl answer with NTLMv2.
+        /// </summary>
         public static byte[] BuildChallenge(uint clientFlags, byte[] serverChallenge, string targetName)
         {
             bool unicode = (clientFlags & NegotiateUnicode) != 0;
             uint flags = (unicode ? NegotiateUnicode : NegotiateOem) | RequestTarget | NegotiateNtlm |
-                NegotiateAlwaysSign | TargetTypeDomain | NegotiateTargetInfo;
+                NegotiateAlwaysSign | TargetTypeDomain | NegotiateTargetInfo | (clientFlags & ExtendedSessionSecurity);
             byte[] target = GetBytes(targetName, unicode);
             byte[] name = Encoding.Unicode.GetBytes(targetName);
 
