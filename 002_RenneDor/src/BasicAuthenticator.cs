@@ -25,7 +25,6 @@ namespace RenneDor
                 return 0;
 
             hToken = token.ToInt32();
-            Log.LogInfo(LogLevel.Info, "Basic authentication: user {0}\\{1} logged on", domain, user);
             return 1;
         }
 

@@ -35,10 +35,7 @@ namespace RenneDor
             toClientBase64 = output != null ? Convert.ToBase64String(output) : null;
 
             if (result == NtlmServerContext.SEC_E_OK)
-            {
                 hToken = userToken.ToInt32();
-                Log.LogInfo(LogLevel.Info, "Integrated authentication: user {0}\\{1} authenticated", domain, user);
-            }
             if (result != NtlmServerContext.SEC_I_CONTINUE_NEEDED)
                 context = null;
 
