@@ -98,6 +98,31 @@ namespace ProxyEngine.Tests
         }
 
         [Fact]
+        public void TransparentClientAuthenticatesAtTheRedirectUrlAndThenPasses()
+        {
+            int transparent = Loopback.FreePort();
+            using (var origin = new Origin("hello"))
+            using (var proxy = Start("<IsTransparentProxyActive>true</IsTransparentProxyActive><TransparentProxyPort>" + transparent +
+                "</TransparentProxyPort><IsTransparentAuthEnabled>true</IsTransparentAuthEnabled>" +
+                "<TransparentAuthenticationType>BasicAuthentication</TransparentAuthenticationType>"))
+            {
+                Loopback.WaitForPort(transparent);
+                // the client's connections to the origin land on the transparent port, as a redirecting router would send them
+                string transparently = "-i -L --interface 127.0.0.2 --connect-to 127.0.0.1:" + origin.Port + ":127.0.0.1:" + transparent +
+                    " http://127.0.0.1:" + origin.Port + "/a ";
+                string none = Loopback.Curl(transparently);
+                Assert.Contains("Location: http://127.0.0.1:" + transparent + "/7AAA391F-", none);
+                Assert.Contains("WWW-Authenticate: Basic", none);
+                Assert.Empty(origin.Requests);
+
+                string signedIn = Loopback.Curl(transparently + "--location-trusted -u alice:secret");
+                Assert.Contains("Location: http://127.0.0.1:" + origin.Port + "/a", signedIn);
+                Assert.Contains("hello", signedIn);
+                Assert.Contains("hello", Loopback.Curl(transparently));
+            }
+        }
+
+        [Fact]
         public void IPRangeHoldsItsBoundsOnly()
         {
             var range = new IPRange { First = "10.0.0.250", Last = "10.0.1.5" };
