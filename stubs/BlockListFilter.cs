@@ -2,7 +2,7 @@
 // not in this repository. This plain one refuses requests to the hosts listed in
 // Data/BlockedHosts.txt (one a line, # starts a comment) with a 403 page written to the client,
 // writes one line per request to Logs/filter.log, and passes all else.
-namespace RenneDor.Stubs
+namespace Stubs
 {
     using System;
     using System.Collections.Generic;

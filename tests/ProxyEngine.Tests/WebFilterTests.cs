@@ -111,7 +111,7 @@ namespace ProxyEngine.Tests
             }
         }
 
-        const string StandIn = "RenneDor.Stubs.BlockListFilter, ProxyEngine";
+        const string StandIn = "Stubs.BlockListFilter, ProxyEngine";
 
         static string Get(FilteredProxy proxy, string host, int port, string path, string extra = "")
         {
