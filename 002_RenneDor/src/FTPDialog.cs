@@ -122,7 +122,7 @@ namespace RenneDor
 
         /// <summary>
         /// Sends the client the file at path, or the listing of the directory at path, as an HTTP response.
-        /// resultCode is 0 when the response is complete and the client connection may serve another request.
+        /// Each answer ends the transfer (resultCode 1): the dialog closes, and the answer says "Connection: close".
         /// </summary>
         public void GetFtpFileList(string path, out int resultCode)
         {
@@ -141,15 +141,12 @@ namespace RenneDor
 
             try
             {
-                long size = -1;
+                FtpWebResponse file = null;
                 if (!path.EndsWith("/"))
                 {
                     try
                     {
-                        using (var sizeResponse = GetResponse(path, WebRequestMethods.Ftp.GetFileSize))
-                        {
-                            size = sizeResponse.ContentLength;
-                        }
+                        file = GetResponse(path, WebRequestMethods.Ftp.DownloadFile);
                     }
                     catch (WebException eError)
                     {
@@ -161,16 +158,14 @@ namespace RenneDor
                     }
                 }
 
-                if (size >= 0)
+                if (file != null)
                 {
-                    SendFile(path, size);
+                    SendFile(file);
                 }
                 else
                 {
                     SendListing(path.EndsWith("/") ? path : path + "/");
                 }
-
-                resultCode = this.stopped ? 1 : 0;
             }
             catch (Exception eError)
             {
@@ -184,18 +179,23 @@ namespace RenneDor
             }
         }
 
-        protected void SendFile(string path, long size)
+        protected void SendFile(FtpWebResponse response)
         {
-            using (var response = GetResponse(path, WebRequestMethods.Ftp.DownloadFile))
+            using (response)
             using (var stream = response.GetResponseStream())
             {
-                Send(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nProxy-agent: RenneDor/1.1\r\nContent-Type: application/octet-stream\r\nContent-Length: " + size + "\r\n\r\n"));
-                byte[] buffer = new byte[32768];
+                // the size is not known beforehand: the file goes in chunks
+                Send(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nProxy-agent: RenneDor/1.1\r\nContent-Type: application/octet-stream\r\nConnection: close\r\nTransfer-Encoding: chunked\r\n\r\n"));
+                byte[] buffer = new byte[32768 + 12];
                 int read;
-                while (!this.stopped && (read = stream.Read(buffer, 0, buffer.Length)) > 0)
+                while (!this.stopped && (read = stream.Read(buffer, 8, 32768)) > 0)
                 {
-                    SendFTPDataToClient?.Invoke(buffer, read);
+                    Encoding.ASCII.GetBytes(read.ToString("x6") + "\r\n", 0, 8, buffer, 0);
+                    buffer[8 + read] = (byte)'\r';
+                    buffer[9 + read] = (byte)'\n';
+                    SendFTPDataToClient?.Invoke(buffer, read + 10);
                 }
+                Send(Encoding.ASCII.GetBytes("0\r\n\r\n"));
             }
         }
 
@@ -220,7 +220,7 @@ namespace RenneDor
             html.Append("</ul></body></html>\n");
 
             byte[] body = Encoding.UTF8.GetBytes(html.ToString());
-            Send(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nProxy-agent: RenneDor/1.1\r\nContent-Type: text/html; charset=utf-8\r\nContent-Length: " + body.Length + "\r\n\r\n"));
+            Send(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nProxy-agent: RenneDor/1.1\r\nContent-Type: text/html; charset=utf-8\r\nConnection: close\r\nContent-Length: " + body.Length + "\r\n\r\n"));
             Send(body);
         }
 
