@@ -570,7 +570,7 @@ namespace RenneDor
 							string _400 = "HTTP/1.1 403 Forbidden\r\nVia: 1.1 LANDETRO WebMonitor Proxy\r\nPragma: no-cache\r\nCache-Control: no-cache\r\nConnection: close\r\n\r\nThe request is not properly formatted";
 							this.SendDataToClient(_400);
 
-							this.thisIsTheLastRequestFromClient = true; // mended: the answer says Connection: close, so the session must close after it
+							this.thisIsTheLastRequestFromClient = true;
 							this.StopDialog(true);
 
 							Log.LogInfoID(LogLevel.Info, dialogID, "The request line was not properly formatted, and was refused with 400 response code.");
@@ -587,7 +587,7 @@ namespace RenneDor
 											"The method was not accepted by the proxy. The administrator of the network could correctly guide you to access the desired page.";
 							this.SendDataToClient(_405);
 
-							this.thisIsTheLastRequestFromClient = true; // mended: the answer says Connection: close
+							this.thisIsTheLastRequestFromClient = true;
 							this.StopDialog(true);
 
 							Log.LogInfoID(LogLevel.Info, dialogID, "The method was not accepted by the proxy.");
@@ -608,7 +608,7 @@ namespace RenneDor
 								string _400 = "HTTP/1.1 400 Bad Request\r\nVia: 1.1 LANDETRO WebMonitor Proxy\r\nPragma: no-cache\r\nCache-Control: no-cache\r\nConnection: close\r\n\r\nThe request could not be understood by the proxy.";
 								this.SendDataToClient(_400);
 
-								this.thisIsTheLastRequestFromClient = true; // mended: the answer says Connection: close
+								this.thisIsTheLastRequestFromClient = true;
 								this.StopDialog(true);
 
 								Log.LogInfoID(LogLevel.Info, dialogID, "The request could not be understood.");
@@ -2223,7 +2223,7 @@ namespace RenneDor
 			}
 
 			// change keep-alive status so that our connections are not kept
-			// mended: a body without length ends only when the server closes, so the client connection must close then too
+			// a body without length ends only when the server closes, so the client connection closes then too
 			bool bodyEndsWithClose = !responseDefinition.keepAlive && !responseDefinition.isMessageChunked && !responseDefinition.headers.ContainsKey("Content-Length");
 			this.thisIsTheLastRequestFromClient |= bodyEndsWithClose;
 			string keepAliveValue = requestDefinition.keepAlive && !bodyEndsWithClose ? "Keep-Alive" : "close";

@@ -765,7 +765,7 @@ namespace RenneDor
                     return length > 0 ? false : true;
                 }
 
-                // mended: counted before the write starts; a write done at once was uncounted first and left noPacketsOnPipe reset, so Close waited its 4 s
+                // counted before the write starts, so that a write done at once is not left counted
                 Interlocked.Increment(ref numberOfPacketsOnPipe);
                 noPacketsOnPipe.Reset();
                 stream.BeginWrite(data, 0, length, new AsyncCallback(SendDataDone), state);
