@@ -6,57 +6,34 @@ public partial class WebFilterInterface
 {
     public int OnReadRawData(int sessionId, ref byte[] data, ref int size)
     {
-        if (!Module1.aiv())
-        {
-            return 0;
-        }
-
-        LANDETROLog.LogInfo(SourceFile, "WebFilterInterface::OnReadRawData", sessionId, "Begin OnReadRawData");
-
-        HttpFilterRawData rawData = new HttpFilterRawData { Data = data, Size = size };
-        int result = Notify(GetOrAddSession(sessionId), HttpFilterFlags.SF_NOTIFY_READ_RAW_DATA, false, rawData);
-        data = rawData.Data;
-        size = rawData.Size;
-
-        LANDETROLog.LogInfo(SourceFile, "WebFilterInterface::OnReadRawData", sessionId, "End OnReadRawData");
-
-        return ConvertResult(sessionId, result);
+        return OnRawData("OnReadRawData", HttpFilterFlags.SF_NOTIFY_READ_RAW_DATA, sessionId, ref data, ref size);
     }
 
     public int OnSendRawData(int sessionId, ref byte[] data, ref int size)
     {
-        if (!Module1.aiv())
-        {
-            return 0;
-        }
-
-        LANDETROLog.LogInfo(SourceFile, "WebFilterInterface::OnSendRawData", sessionId, "Begin OnSendRawData");
-
-        HttpFilterRawData rawData = new HttpFilterRawData { Data = data, Size = size };
-        int result = Notify(GetOrAddSession(sessionId), HttpFilterFlags.SF_NOTIFY_SEND_RAW_DATA, false, rawData);
-        data = rawData.Data;
-        size = rawData.Size;
-
-        LANDETROLog.LogInfo(SourceFile, "WebFilterInterface::OnSendRawData", sessionId, "End OnSendRawData");
-
-        return ConvertResult(sessionId, result);
+        return OnRawData("OnSendRawData", HttpFilterFlags.SF_NOTIFY_SEND_RAW_DATA, sessionId, ref data, ref size);
     }
 
     public int OnProcessResponseHeaders(int sessionId, ref byte[] data, ref int size)
+    {
+        return OnRawData("OnProcessResponseHeaders", HttpFilterFlags.SF_NOTIFY_SEND_RESPONSE, sessionId, ref data, ref size);
+    }
+
+    private int OnRawData(string name, uint notification, int sessionId, ref byte[] data, ref int size)
     {
         if (!Module1.aiv())
         {
             return 0;
         }
 
-        LANDETROLog.LogInfo(SourceFile, "WebFilterInterface::OnProcessResponseHeaders", sessionId, "Begin OnProcessResponseHeaders");
+        LANDETROLog.LogInfo(SourceFile, "WebFilterInterface::" + name, sessionId, "Begin " + name);
 
         HttpFilterRawData rawData = new HttpFilterRawData { Data = data, Size = size };
-        int result = Notify(GetOrAddSession(sessionId), HttpFilterFlags.SF_NOTIFY_SEND_RESPONSE, false, rawData);
+        int result = Notify(GetOrAddSession(sessionId), notification, false, rawData);
         data = rawData.Data;
         size = rawData.Size;
 
-        LANDETROLog.LogInfo(SourceFile, "WebFilterInterface::OnProcessResponseHeaders", sessionId, "End OnProcessResponseHeaders");
+        LANDETROLog.LogInfo(SourceFile, "WebFilterInterface::" + name, sessionId, "End " + name);
 
         return ConvertResult(sessionId, result);
     }
