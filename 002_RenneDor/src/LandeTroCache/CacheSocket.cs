@@ -1,10 +1,46 @@
 namespace LandeTroCache
 {
+    using System;
     using System.Collections.Generic;
+    using System.Globalization;
+    using System.IO;
+    using System.Linq;
+    using System.Security.Cryptography;
+    using System.Text;
+    using RenneDor;
 
+    /// <summary>
+    /// The response cache: each stored response is one file (the raw response as the server sent it)
+    /// under the cache folder, named by the hash of its URL; the file's write time is the time it was
+    /// stored or last revalidated. The folder is the whole store, so a new start finds what an earlier
+    /// one kept. Responses being received are gathered per dialog until complete.
+    /// </summary>
     public class CacheSocket
     {
         private static CacheSocket instance;
+
+        private readonly string path;
+        private readonly long maxCacheSize;
+        private readonly List<string> whiteList;
+        private readonly Dictionary<int, PendingResponse> pending = new Dictionary<int, PendingResponse>();
+
+        private class PendingResponse
+        {
+            public string Url;
+            public MemoryStream Data = new MemoryStream();
+            public int HeadLength = -1;
+            public long ContentLength = -1;
+            public bool Chunked;
+            public bool NoBody;
+        }
+
+        private CacheSocket(string path, int maxCacheSizeKb, List<string> cacheWhiteList)
+        {
+            this.path = path;
+            this.maxCacheSize = (long)maxCacheSizeKb * 1024;
+            this.whiteList = cacheWhiteList ?? new List<string>();
+            Directory.CreateDirectory(path);
+        }
 
         public static CacheSocket GetInstance()
         {
@@ -13,36 +49,310 @@ namespace LandeTroCache
 
         public static void SetConfiguration(string path, int maxCacheSizeKb, List<string> cacheWhiteList)
         {
+            try
+            {
+                instance = new CacheSocket(path, maxCacheSizeKb, cacheWhiteList);
+                Log.LogInfo(LogLevel.Info, "Cache opened in {0} with {1} stored responses, limit {2} KB, white list: {3}",
+                    path, Directory.GetFiles(path, "*.http").Length, maxCacheSizeKb, string.Join(",", instance.whiteList));
+            }
+            catch (Exception e)
+            {
+                Log.LogInfo(LogLevel._Error, "ERROR: the cache could not be opened in {0}: {1}", path, e.Message);
+                instance = null;
+            }
         }
 
         public static void CloseSocket()
         {
+            CacheSocket closing = instance;
             instance = null;
+            if (closing != null)
+            {
+                lock (closing)
+                {
+                    closing.pending.Clear();
+                }
+                Log.LogInfo(LogLevel.Info, "Cache closed");
+            }
         }
 
         public void EndProcess(int dialog)
         {
+            lock (this)
+            {
+                pending.Remove(dialog);
+            }
         }
 
         public RetrieveResult RetrieveResource(string url, RequestCachability options, ref ResponseTransmittor transmittor)
         {
-            return 0;
+            if (url == null || options == null)
+                return 0;
+
+            lock (this)
+            {
+                // a request that may change the resource makes the stored copy obsolete
+                if (options.Method != "GET" && options.Method != "HEAD")
+                    Remove(url);
+
+                if (options.Method != "GET" || options.NoStore || options.HasAuthorization || options.ConditionalHeaders != null || !IsListed(url))
+                    return 0;
+
+                byte[] stored = Read(url);
+                int headLength;
+                Dictionary<string, string> headers;
+                if (stored == null || ParseHead(stored, stored.Length, out headLength, out headers) == 0)
+                    return 0;
+
+                string cacheControl = RequestCachability.GetHeader(headers, "Cache-Control");
+                double age = (DateTime.UtcNow - File.GetLastWriteTimeUtc(FileName(url))).TotalSeconds;
+                if (!options.NoCache && !RequestCachability.HasDirective(cacheControl, "no-cache") && age < Lifetime(headers, cacheControl, url))
+                {
+                    transmittor = new ResponseTransmittor(stored, headLength);
+                    return RetrieveResult.RETRIEVE_MATCH;
+                }
+
+                string etag = RequestCachability.GetHeader(headers, "ETag");
+                string lastModified = RequestCachability.GetHeader(headers, "Last-Modified");
+                if (etag == null && lastModified == null)
+                    return 0;
+
+                transmittor = new ResponseTransmittor((etag != null ? "If-None-Match: " + etag + "\r\n" : "") +
+                    (lastModified != null ? "If-Modified-Since: " + lastModified + "\r\n" : ""));
+                return RetrieveResult.REVALIDATION;
+            }
         }
 
         public void ProcessSocketClose(int dialog, string url, RequestCachability options, bool requestedByCache)
         {
+            lock (this)
+            {
+                PendingResponse response;
+                // a response without length nor chunks ends when the server closes
+                if (pending.TryGetValue(dialog, out response) && response.HeadLength >= 0 && response.ContentLength < 0 && !response.Chunked)
+                    Store(response.Url, response.Data.ToArray());
+                pending.Remove(dialog);
+            }
         }
 
+        /// <summary>
+        /// The server's answer to a request the cache made conditional: 304 serves the stored copy (fresh
+        /// again); another answer replaces it and goes to the client as usual (transmittor null).
+        /// </summary>
         public void ProcessRequestedData(int dialog, string url, byte[] data, int size, RequestCachability options, out bool databaseFull, out ResponseTransmittor transmittor, out bool done)
         {
             databaseFull = false;
             transmittor = null;
             done = true;
+
+            lock (this)
+            {
+                int headLength;
+                Dictionary<string, string> headers;
+                int status = ParseHead(data, size, out headLength, out headers);
+                byte[] stored = status == 304 ? Read(url) : null;
+                if (stored != null)
+                {
+                    File.SetLastWriteTimeUtc(FileName(url), DateTime.UtcNow);
+                    Dictionary<string, string> storedHeaders;
+                    ParseHead(stored, stored.Length, out headLength, out storedHeaders);
+                    transmittor = new ResponseTransmittor(stored, headLength);
+                    Log.LogInfo(LogLevel.Info, "Cache: {0} not modified, served from the cache", url);
+                    return;
+                }
+
+                Remove(url);
+                if (status != 0 && options != null && options.IsResponseCachable(status, headers) && IsListed(url))
+                    databaseFull = !Gather(dialog, url, data, size);
+                else
+                    databaseFull = status == 304;
+            }
         }
 
+        /// <summary>
+        /// A cacheable response passing to the client (first the head with the start of the payload,
+        /// then the rest as received): it is kept once complete. Returns null: the dialog sends it as usual.
+        /// </summary>
         public ResponseTransmittor ProcessCacheData(int dialog, string url, RequestCachability options, byte[] data, int size)
         {
+            if (options == null || options.Method != "GET" || !IsListed(url))
+                return null;
+
+            lock (this)
+            {
+                PendingResponse response;
+                if (pending.TryGetValue(dialog, out response) && response.Url == url)
+                    Append(dialog, response, data, size);
+                else
+                    Gather(dialog, url, data, size);
+            }
             return null;
+        }
+
+        /// <summary>Starts gathering a response; false when it can't be kept.</summary>
+        private bool Gather(int dialog, string url, byte[] data, int size)
+        {
+            PendingResponse response = new PendingResponse { Url = url };
+            Dictionary<string, string> headers;
+            int status = ParseHead(data, size, out response.HeadLength, out headers);
+            if (status == 0)
+                return false;
+
+            string contentLength = RequestCachability.GetHeader(headers, "Content-Length");
+            long length;
+            if (contentLength != null && long.TryParse(contentLength, out length))
+                response.ContentLength = length;
+            string transferEncoding = RequestCachability.GetHeader(headers, "Transfer-Encoding");
+            response.Chunked = transferEncoding != null && transferEncoding.IndexOf("chunked", StringComparison.OrdinalIgnoreCase) >= 0;
+            response.NoBody = status == 204 || status == 304 || status < 200;
+            pending[dialog] = response;
+            return Append(dialog, response, data, size);
+        }
+
+        private bool Append(int dialog, PendingResponse response, byte[] data, int size)
+        {
+            response.Data.Write(data, 0, size);
+            long body = response.Data.Length - response.HeadLength;
+            bool complete = response.NoBody || (response.ContentLength >= 0 && body >= response.ContentLength);
+            if (response.Chunked && body >= 5)
+            {
+                byte[] all = response.Data.GetBuffer();
+                complete = Encoding.ASCII.GetString(all, (int)response.Data.Length - 5, 5) == "0\r\n\r\n";
+            }
+
+            if (response.Data.Length > maxCacheSize)
+            {
+                pending.Remove(dialog);
+                Log.LogInfo(LogLevel.Info, "Cache: databaseFull, {0} is over the cache size and is not kept", response.Url);
+                return false;
+            }
+
+            if (complete)
+            {
+                pending.Remove(dialog);
+                byte[] whole = response.Data.ToArray();
+                if (!response.Chunked && !response.NoBody && response.ContentLength >= 0)
+                    Array.Resize(ref whole, (int)(response.HeadLength + response.ContentLength));
+                return Store(response.Url, whole);
+            }
+            return true;
+        }
+
+        /// <summary>Writes a response, removing the oldest entries first to stay within the size limit.</summary>
+        private bool Store(string url, byte[] response)
+        {
+            try
+            {
+                Remove(url);
+                if (response.Length > maxCacheSize)
+                    return false;
+
+                FileInfo[] files = new DirectoryInfo(path).GetFiles("*.http").OrderBy(f => f.LastWriteTimeUtc).ToArray();
+                long total = files.Sum(f => f.Length);
+                for (int i = 0; i < files.Length && total + response.Length > maxCacheSize; i++)
+                {
+                    total -= files[i].Length;
+                    files[i].Delete();
+                }
+
+                File.WriteAllBytes(FileName(url), response);
+                Log.LogInfo(LogLevel.Info, "Cache: stored {0} ({1} bytes)", url, response.Length);
+                return true;
+            }
+            catch (Exception e)
+            {
+                Log.LogInfo(LogLevel._Error, "ERROR: the cache could not store {0}: {1}", url, e.Message);
+                return false;
+            }
+        }
+
+        private byte[] Read(string url)
+        {
+            try
+            {
+                return File.Exists(FileName(url)) ? File.ReadAllBytes(FileName(url)) : null;
+            }
+            catch (IOException)
+            {
+                return null;
+            }
+        }
+
+        private void Remove(string url)
+        {
+            try
+            {
+                File.Delete(FileName(url));
+            }
+            catch (IOException)
+            {
+            }
+        }
+
+        private string FileName(string url)
+        {
+            using (SHA1 sha = SHA1.Create())
+            {
+                return Path.Combine(path, BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(url))).Replace("-", "") + ".http");
+            }
+        }
+
+        /// <summary>True when the white list is empty or names the URL's host (or a domain above it).</summary>
+        private bool IsListed(string url)
+        {
+            if (whiteList.Count == 0)
+                return true;
+
+            Uri uri;
+            if (!Uri.TryCreate(url, UriKind.Absolute, out uri))
+                return false;
+
+            return whiteList.Any(host => !string.IsNullOrEmpty(host) &&
+                (string.Equals(uri.Host, host.Trim(), StringComparison.OrdinalIgnoreCase) ||
+                 string.Equals(uri.Authority, host.Trim(), StringComparison.OrdinalIgnoreCase) ||
+                 uri.Host.EndsWith("." + host.Trim(), StringComparison.OrdinalIgnoreCase)));
+        }
+
+        /// <summary>Seconds a stored response stays fresh: s-maxage, max-age, or Expires less Date; 0 otherwise.</summary>
+        private double Lifetime(Dictionary<string, string> headers, string cacheControl, string url)
+        {
+            long seconds;
+            string maxAge = RequestCachability.GetDirective(cacheControl, "s-maxage") ?? RequestCachability.GetDirective(cacheControl, "max-age");
+            if (maxAge != null)
+                return long.TryParse(maxAge, out seconds) ? seconds : 0;
+
+            DateTime expires, date;
+            if (DateTime.TryParse(RequestCachability.GetHeader(headers, "Expires"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out expires))
+            {
+                if (!DateTime.TryParse(RequestCachability.GetHeader(headers, "Date"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out date))
+                    date = File.GetLastWriteTimeUtc(FileName(url));
+                return (expires - date).TotalSeconds;
+            }
+            return 0;
+        }
+
+        /// <summary>The status of a response head and its headers; 0 when the head is incomplete.</summary>
+        internal static int ParseHead(byte[] data, int size, out int headLength, out Dictionary<string, string> headers)
+        {
+            headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            headLength = -1;
+            string text = Encoding.ASCII.GetString(data, 0, Math.Min(size, 65536));
+            int end = text.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+            if (end < 0)
+                return 0;
+
+            headLength = end + 4;
+            string[] lines = text.Substring(0, end).Split(new[] { "\r\n" }, StringSplitOptions.None);
+            foreach (string line in lines.Skip(1))
+            {
+                int colon = line.IndexOf(':');
+                if (colon > 0)
+                    headers[line.Substring(0, colon).Trim()] = line.Substring(colon + 1).Trim();
+            }
+
+            string[] statusLine = lines[0].Split(' ');
+            int status;
+            return statusLine.Length > 1 && int.TryParse(statusLine[1], out status) ? status : 0;
         }
     }
 }
