@@ -158,6 +158,7 @@ namespace RenneDor
 
             response.messageBody = Slice(data, bodyStart, length);
             response.isMessageBodyFound = true;
+            response.isCachable = requestCacheOptions != null && requestCacheOptions.IsResponseCachable(response.statusCode, response.headers);
             return response;
         }
 

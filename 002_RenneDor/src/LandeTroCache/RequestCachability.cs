@@ -29,32 +29,6 @@ namespace LandeTroCache
         }
 
         /// <summary>
-        /// Reads the cache options of a request from its method and headers.
-        /// </summary>
-        public static RequestCachability FromRequest(string method, Dictionary<string, string> headers)
-        {
-            string cacheControl = GetHeader(headers, "Cache-Control");
-            Dictionary<string, string> conditionalHeaders = null;
-            foreach (string name in new[] { "If-None-Match", "If-Modified-Since", "If-Match", "If-Unmodified-Since", "If-Range" })
-            {
-                string value = GetHeader(headers, name);
-                if (value != null)
-                {
-                    if (conditionalHeaders == null)
-                        conditionalHeaders = new Dictionary<string, string>();
-                    conditionalHeaders[name] = value;
-                }
-            }
-
-            string pragma = GetHeader(headers, "Pragma");
-            bool noCache = HasDirective(cacheControl, "no-cache") || GetDirective(cacheControl, "max-age") == "0" ||
-                (pragma != null && pragma.IndexOf("no-cache", StringComparison.OrdinalIgnoreCase) >= 0);
-
-            return new RequestCachability(noCache, HasDirective(cacheControl, "no-store"), GetHeader(headers, "Authorization") != null,
-                conditionalHeaders, method ?? "", HasDirective(cacheControl, "only-if-cached"));
-        }
-
-        /// <summary>
         /// True when the response to this request may be stored: GET without no-store or authorization,
         /// a storable status, no no-store/private/Vary:*, and either a freshness lifetime or a validator.
         /// </summary>
@@ -72,17 +46,11 @@ namespace LandeTroCache
                 GetHeader(responseHeaders, "Last-Modified") != null;
         }
 
+        // header dictionaries of the parser and of the cache ignore case
         internal static string GetHeader(Dictionary<string, string> headers, string name)
         {
-            if (headers != null)
-            {
-                foreach (KeyValuePair<string, string> header in headers)
-                {
-                    if (string.Equals(header.Key.Trim(), name, StringComparison.OrdinalIgnoreCase))
-                        return header.Value == null ? "" : header.Value.Trim();
-                }
-            }
-            return null;
+            string value;
+            return headers != null && headers.TryGetValue(name, out value) ? value : null;
         }
 
         internal static bool HasDirective(string cacheControl, string name)
