@@ -18,6 +18,8 @@ namespace LandeTroCache
     public class CacheSocket
     {
         private static CacheSocket instance;
+        private const string ProxyVia = "1.1 LANDETROWebMonitorProxy";
+        private static readonly Encoding Latin1 = Encoding.GetEncoding("iso-8859-1");
 
         private readonly string path;
         private readonly long maxCacheSize;
@@ -246,6 +248,18 @@ namespace LandeTroCache
                 Remove(url);
                 if (response.Length > maxCacheSize)
                     return false;
+
+                // the head passed on to the client carries the proxy's Via, which it adds again when serving the copy;
+                // a body that ended with the connection gets its length, as the copy is served on a kept connection
+                int headLength;
+                Dictionary<string, string> headers;
+                ParseHead(response, response.Length, out headLength, out headers);
+                string head = Latin1.GetString(response, 0, headLength);
+                string newHead = head.Replace("Via: " + ProxyVia + "\r\n", "").Replace(", " + ProxyVia + "\r\n", "\r\n");
+                if (!headers.ContainsKey("Content-Length") && !headers.ContainsKey("Transfer-Encoding"))
+                    newHead = newHead.Substring(0, newHead.Length - 2) + "Content-Length: " + (response.Length - headLength) + "\r\n\r\n";
+                if (newHead != head)
+                    response = Latin1.GetBytes(newHead).Concat(response.Skip(headLength)).ToArray();
 
                 FileInfo[] files = new DirectoryInfo(path).GetFiles("*.http").OrderBy(f => f.LastWriteTimeUtc).ToArray();
                 long total = files.Sum(f => f.Length);
