@@ -1,8 +1,0 @@
-namespace RenneDor
-{
-    using System;
-
-    public class ChainedNegotiateAuthenticatorWrapper : MarshalByRefObject
-    {
-    }
-}
