@@ -30,6 +30,7 @@ namespace RenneDor
             type3.Host = Environment.MachineName;
             type3.Username = DefaultCredentials.UserName;
             type3.Password = DefaultCredentials.Password;
+            type3.Level = NtlmAuthLevel.NTLMv2_only;
             return type3.GetBytes();
         }
     }
