@@ -27,18 +27,18 @@ namespace RenneDor
 
         /// <summary>
         /// Adds to the request the credentials the 407 response asks for; true when the request
-        /// is to be sent again, false when the response goes to the client (responseToClient, when
-        /// set, is sent instead of it).
+        /// is to be sent again, false when they can't be had: responseToClient is then the
+        /// parent's 407, for the client.
         /// </summary>
         public bool PrepareRequestFromResponse(HTTPRequestInfo2 request, HTTPResponseInfo2 response, out string responseToClient)
         {
             responseToClient = null;
             string challenge = "";
-            foreach (var header in response.headers)
+            foreach (string line in response.headerLines)
             {
-                if (header.Key.Equals("Proxy-Authenticate", StringComparison.OrdinalIgnoreCase))
+                if (HTTPInfo2.HeaderName(line).Equals("Proxy-Authenticate", StringComparison.OrdinalIgnoreCase))
                 {
-                    challenge = header.Value;
+                    challenge += (challenge.Length > 0 ? ", " : "") + line.Substring(line.IndexOf(':') + 1).Trim();
                 }
             }
             Log.LogInfoID(LogLevel.Info, dialogID, "Chained proxy asks for authentication: {0} (stage {1}, step {2})", challenge, stage, step);
@@ -78,6 +78,7 @@ namespace RenneDor
             }
 
             Log.LogInfoID(LogLevel.Info, dialogID, "Chained proxy authentication failed, its answer goes to the client");
+            responseToClient = HTTPInfo2.Latin1.GetString(response.RecomposeRequest());
             return false;
         }
 
