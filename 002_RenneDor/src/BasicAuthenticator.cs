@@ -1,7 +1,7 @@
 namespace RenneDor
 {
     using RenneDorCommons;
-    using Stubs;
+    using global::Stubs;
     using System;
 
     /// <summary>
