@@ -59,6 +59,7 @@ namespace RenneDor
 		//This boolean control the flow of the dialog = if ignoring the data from server is required (f.e while re-athenticating)
 		protected bool keepMessageBodyData = true;
 		protected bool sendExpectationToClientIfEncoutered = true;
+		protected bool resendIfClosed;
 
 		/// <summary>
 		/// Initializes a dialog when no server socket is available
@@ -208,6 +209,21 @@ namespace RenneDor
 				//If we received invalid 0 bytes, this is not a valid case, data could not be read. Just close the dialog and session.
 				if (bytesReceived <= 0 || data == null)
 				{
+					// mended: a parent that closes its connection once an answer is complete (HTTP/1.0, tinyproxy)
+					// ended the client's session too; now the next request opens a new connection, and a request
+					// already sent on the closing connection is sent again on a new one
+					if (cachedData == null && responseDefinition == null && serverSocket != null && (requestDefinition == null || resendIfClosed))
+					{
+						lock (this) { serverSocket.Close(false); serverSocket = null; }
+						Log.LogInfoID(LogLevel.Info, dialogID, "Chained proxy closed its connection between requests");
+						if (requestDefinition != null)
+						{
+							resendIfClosed = false;
+							byte[] requestAgain = requestDefinition.RecomposeRequest();
+							SendDataToServer(ref requestAgain, requestAgain.Length, true);
+						}
+						return;
+					}
 					Log.LogInfoID(LogLevel.Info, dialogID, "ENDING CHAINED REQUEST - received 0 bytes from server");
 					this.StopDialogAndCloseSession();
 					return;
@@ -1077,6 +1093,7 @@ namespace RenneDor
 
                 if (this.serverSocket == null)
                 {
+                    resendIfClosed = false;
                     //server socket may be null when explicitly disconnected. Open a new socket.
                     if (requestDefinition.isHTTPSRequest &&
                         this.CheckHttpsDataTransferMode == HttpsDataTransferMode.Bridge)
@@ -1104,6 +1121,7 @@ namespace RenneDor
                 else
                 {
                     Log.LogInfoID(LogLevel.Info, dialogID, "serverSocket REUSED IN CHAINED DIALOG");
+                    resendIfClosed = true;
                 }
 
                 if (dataToSend != null && bytesToSend != 0) 

@@ -43,16 +43,19 @@ namespace ProxyEngine.Tests
         [Fact]
         public void HttpGoesThroughTheParentTwoRequestsOnOneConnection()
         {
+            string folder = Folder();
+            int parentPort = Loopback.FreePort();
             using (var origin = new Origin("hello"))
-            using (var parent = new ProxyProcess())
-            using (var proxy = new ProxyProcess(Chained(parent.Port)))
+            using (Tinyproxy(folder, parentPort))
+            using (var proxy = new ProxyProcess(Chained(parentPort)))
             {
                 string get = "GET http://localhost:" + origin.Port + "/{0} HTTP/1.1\r\nHost: localhost:" + origin.Port + "\r\n\r\n";
                 string[] answers = Loopback.Send(proxy.Port, string.Format(get, "a") + string.Format(get, "b"), 2);
                 Assert.All(answers, answer => Assert.Contains("hello", answer));
-                // both proxies put their Via on each request
-                Assert.Equal(2, origin.Requests.Count(r => r.Contains("Via: 1.1 LANDETRO WebMonitor Proxy, 1.1 LANDETRO WebMonitor Proxy")));
+                // tinyproxy closes its connection after each answer: the second request goes on a new one
+                Assert.Equal(2, origin.Requests.Count(r => r.Contains("Via: 1.1 LANDETRO WebMonitor Proxy, 1.1") && r.Contains("tinyproxy")));
             }
+            Directory.Delete(folder, true);
         }
 
         static string Folder()
