@@ -109,11 +109,15 @@ namespace ProxyEngine.Tests
             byte[] challenge = Encoding.ASCII.GetBytes("12345678");
             using (var parent = new Origin(request => NtlmParent(request, challenge)))
             using (var proxy = new ProxyProcess(Chained(parent.Port, "<AuthenticationType>IntegratedWindows</AuthenticationType>")))
-            using (var host = new Background("mono", "WebMonChannelHost.exe tester secret LAB", proxy.Folder))
             {
-                host.Process.StandardOutput.ReadLine();
-                string[] answers = Loopback.Send(proxy.Port, "GET http://localhost:1/ HTTP/1.1\r\nHost: localhost:1\r\n\r\n");
-                Assert.Contains("hello LAB\\tester", answers[0]);
+                string get = "GET http://localhost:1/ HTTP/1.1\r\nHost: localhost:1\r\n\r\n";
+                // without the stand-in host the parent's 407 goes to the client
+                Assert.Contains("407", Loopback.Send(proxy.Port, get)[0]);
+                using (var host = new Background("mono", "WebMonChannelHost.exe tester secret LAB", proxy.Folder))
+                {
+                    host.Process.StandardOutput.ReadLine();
+                    Assert.Contains("hello LAB\\tester", Loopback.Send(proxy.Port, get)[0]);
+                }
             }
         }
 
