@@ -1,7 +1,7 @@
 namespace RenneDor
 {
     using RenneDorCommons;
-    using global::Stubs;
+    using Stubs;
     using System;
     using System.Collections.Generic;
 
