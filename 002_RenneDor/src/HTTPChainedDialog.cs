@@ -209,9 +209,9 @@ namespace RenneDor
 				//If we received invalid 0 bytes, this is not a valid case, data could not be read. Just close the dialog and session.
 				if (bytesReceived <= 0 || data == null)
 				{
-					// mended: a parent that closes its connection once an answer is complete (HTTP/1.0, tinyproxy)
-					// ended the client's session too; now the next request opens a new connection, and a request
-					// already sent on the closing connection is sent again on a new one
+					// A parent that closes its connection once an answer is complete (HTTP/1.0, tinyproxy) does not
+					// end the client's session: the next request opens a new connection, and a request already
+					// sent on the closing connection is sent again on a new one
 					if (cachedData == null && responseDefinition == null && serverSocket != null && (requestDefinition == null || resendIfClosed))
 					{
 						lock (this) { serverSocket.Close(false); serverSocket = null; }
