@@ -23,30 +23,123 @@ namespace ProxyEngine.Tests
             string dir = Path.Combine(Path.GetTempPath(), "https-certs-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             foreach (string ca in new[] { "pca", "oca" })
-                Openssl(dir, "req -x509 -newkey rsa:2048 -nodes -days 2 -keyout " + ca + ".key -out " + ca + ".crt -subj /CN=" + ca + "-test-CA");
+                Run(dir, "openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -keyout " + ca + ".key -out " + ca + ".crt -subj /CN=" + ca + "-test-CA");
             // signed by the origin CA for localhost; self-signed for localhost; signed by the origin CA for another name
-            Openssl(dir, "req -x509 -newkey rsa:2048 -nodes -days 2 -CA oca.crt -CAkey oca.key -keyout good.key -out good.crt -subj /O=Origin/CN=localhost -addext subjectAltName=DNS:localhost,IP:127.0.0.1");
-            Openssl(dir, "req -x509 -newkey rsa:2048 -nodes -days 2 -keyout self.key -out self.crt -subj /CN=localhost -addext subjectAltName=DNS:localhost");
-            Openssl(dir, "req -x509 -newkey rsa:2048 -nodes -days 2 -CA oca.crt -CAkey oca.key -keyout other.key -out other.crt -subj /CN=elsewhere.test -addext subjectAltName=DNS:elsewhere.test");
+            Run(dir, "openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -CA oca.crt -CAkey oca.key -keyout good.key -out good.crt -subj /O=Origin/CN=localhost -addext subjectAltName=DNS:localhost,IP:127.0.0.1");
+            Run(dir, "openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -keyout self.key -out self.crt -subj /CN=localhost -addext subjectAltName=DNS:localhost");
+            Run(dir, "openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -CA oca.crt -CAkey oca.key -keyout other.key -out other.crt -subj /CN=elsewhere.test -addext subjectAltName=DNS:elsewhere.test");
             foreach (string name in new[] { "good", "self", "other" })
-                Openssl(dir, "pkcs12 -export -in " + name + ".crt -inkey " + name + ".key -out " + name + ".pfx -passout pass:x -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
+                Run(dir, "openssl", "pkcs12 -export -in " + name + ".crt -inkey " + name + ".key -out " + name + ".pfx -passout pass:x -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
+            // The proxy trusts the origin CA the way Mono reads trust: Mono's own tool puts it in the
+            // user's store, here a store of the test's own (XDG_CONFIG_HOME) handed to the proxy.
+            Run(dir, "cert-sync", "--quiet --user oca.crt");
             return dir;
         }
 
-        static void Openssl(string dir, string arguments)
+        static void Run(string dir, string program, string arguments)
         {
-            var start = new ProcessStartInfo("openssl", arguments) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardError = true };
+            var start = new ProcessStartInfo(program, arguments) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardError = true };
+            start.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(dir, "config");
             using (var process = Process.Start(start))
             {
                 string error = process.StandardError.ReadToEnd();
                 process.WaitForExit();
-                if (process.ExitCode != 0) throw new Exception("openssl " + arguments + ": " + error);
+                if (process.ExitCode != 0) throw new Exception(program + " " + arguments + ": " + error);
             }
         }
 
         static string ProxyCA { get { return File.ReadAllText(Path.Combine(Dir, "pca.crt")) + File.ReadAllText(Path.Combine(Dir, "pca.key")); } }
 
         static X509Certificate2 Certificate(string name) { return new X509Certificate2(Path.Combine(Dir, name)); }
+
+        static ProxyProcess InspectingProxy()
+        {
+            string saved = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Dir, "config"));
+            try { return new ProxyProcess("<EnableHTTPSInspection>true</EnableHTTPSInspection><RawCACertificate>" + ProxyCA + "</RawCACertificate>"); }
+            finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", saved); }
+        }
+
+        static string Curl(ProxyProcess proxy, int port, params string[] paths)
+        {
+            return Loopback.Curl("-v --cacert " + Path.Combine(Dir, "pca.crt") + " -x http://127.0.0.1:" + proxy.Port + " https://localhost:" + port + string.Join(" https://localhost:" + port, paths));
+        }
+
+        /// <summary>A loopback HTTPS origin answering "answer to PATH" to each request, keeping the connection.</summary>
+        sealed class TlsOrigin : IDisposable
+        {
+            readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            public int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
+
+            public TlsOrigin(string pfx)
+            {
+                var certificate = new X509Certificate2(Path.Combine(Dir, pfx), "x");
+                listener.Start();
+                new Thread(() => { try { while (true) { var c = listener.AcceptTcpClient(); new Thread(() => Serve(c, certificate)) { IsBackground = true }.Start(); } } catch { } }) { IsBackground = true }.Start();
+            }
+
+            static void Serve(TcpClient client, X509Certificate2 certificate)
+            {
+                using (client)
+                using (var ssl = new SslStream(client.GetStream()))
+                    try
+                    {
+                        ssl.AuthenticateAsServer(certificate, false, SslProtocols.Tls12, false);
+                        string request;
+                        while ((request = Loopback.ReadMessage(ssl)) != null)
+                        {
+                            string body = "answer to " + request.Split(' ')[1];
+                            byte[] response = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + body.Length + "\r\n\r\n" + body);
+                            ssl.Write(response, 0, response.Length);
+                        }
+                    }
+                    catch (Exception) { }
+            }
+
+            public void Dispose() { listener.Stop(); }
+        }
+
+        [Fact]
+        public void CurlGetsTheServersAnswerThroughTheBridgeWithACertificateOfTheProxysCA()
+        {
+            using (var origin = new TlsOrigin("good.pfx"))
+            using (var proxy = InspectingProxy())
+            {
+                string output = Curl(proxy, origin.Port, "/path");
+                Assert.Contains("answer to /path", output);
+                Assert.Contains("subject: O=Origin; CN=localhost", output);
+                Assert.Contains("issuer: CN=pca-test-CA", output);
+                Assert.Contains("GET /path HTTP/1.1", proxy.Log());
+            }
+        }
+
+        [Fact]
+        public void TwoRequestsOnOneBridgedConnectionBothAnswer()
+        {
+            using (var origin = new TlsOrigin("good.pfx"))
+            using (var proxy = InspectingProxy())
+            {
+                string output = Curl(proxy, origin.Port, "/one", "/two");
+                Assert.Contains("answer to /one", output);
+                Assert.Contains("answer to /two", output);
+                Assert.Contains("Re-using existing connection", output);
+            }
+        }
+
+        [Fact]
+        public void ServerCertificateFailingValidationGetsThe502Page()
+        {
+            using (var selfSigned = new TlsOrigin("self.pfx"))
+            using (var otherName = new TlsOrigin("other.pfx"))
+            using (var proxy = InspectingProxy())
+            {
+                string chain = Loopback.Send(proxy.Port, "CONNECT localhost:" + selfSigned.Port + " HTTP/1.1\r\nHost: localhost:" + selfSigned.Port + "\r\n\r\n")[0];
+                Assert.StartsWith("HTTP/1.1 502 Proxy Error (The SSL server certificate has chain errors)", chain);
+                Assert.Contains("blocked from connecting to localhost because the SSL server certificate has chain errors", chain);
+                string name = Loopback.Send(proxy.Port, "CONNECT localhost:" + otherName.Port + " HTTP/1.1\r\nHost: localhost:" + otherName.Port + "\r\n\r\n")[0];
+                Assert.StartsWith("HTTP/1.1 502 Proxy Error (The name on the SSL server certificate", name);
+            }
+        }
 
         [Fact]
         public void CopyHasTheServersSubjectAndNamesIsIssuedByTheCAAndIsKept()
