@@ -131,7 +131,7 @@ namespace RenneDor
             Log.LogInfoID(LogLevel.Info, ownerID, "ProxySocket: AuthenticateSecureClientConnection... ");
             
             // Create an SSL stream for client.
-            SslStream clientSsl = new SslStream(stream);
+            SslStream clientSsl = new ConcurrentSslStream(stream);
 
             // Create server certificate.
             X509Certificate serverCertificate = null;
@@ -158,7 +158,7 @@ namespace RenneDor
                         }
                     }
                     Log.LogInfoID(LogLevel.Info, ownerID, "ProxySocket: Client connection Ssl authentication succedded.  Ssl Protocol: {0}, HashAlgorithm {1}, HashStrength {2}",
-                                                            clientSsl.SslProtocol, clientSsl.HashAlgorithm, clientSsl.HashStrength);
+                                                            clientSsl.SslProtocol, clientSsl.HashAlgorithm, HashStrengthOf(clientSsl));
                     
                     // Replace the NetworkStream with the SslStream for Https connection.
                     this.stream = clientSsl;
@@ -183,6 +183,19 @@ namespace RenneDor
                     }
                     clientSsl.Close();
                 }
+            }
+        }
+
+        // Mono throws on SslStream.HashStrength for AEAD cipher suites (no separate MAC): 0 is logged then.
+        protected static int HashStrengthOf(SslStream sslStream)
+        {
+            try
+            {
+                return sslStream.HashStrength;
+            }
+            catch (ArgumentOutOfRangeException)
+            {
+                return 0;
             }
         }
 

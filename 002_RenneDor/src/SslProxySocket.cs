@@ -58,12 +58,12 @@ namespace RenneDor
             {
                 if (isActive)
                 {
-                    sslStream = new SslStream(tcpClient.GetStream(), false, new RemoteCertificateValidationCallback(ValidateServerCertificate), null);
+                    sslStream = new ConcurrentSslStream(tcpClient.GetStream(), false, new RemoteCertificateValidationCallback(ValidateServerCertificate), null);
                     cacheCertificateKey = String.Format("{0}:{1}", remoteServer, this.remotePort);
                     sslStream.AuthenticateAsClient(remoteServer, null, protocol, ProxyMonitor.proxyConfiguration.CheckForCertificateRevocation);
                     IsConnectionSecured = true;
 
-                    Log.LogInfoID(LogLevel.Info, ownerID, "SslProxySocket - Remote server was authenticated and connection established. SSL Protocol: {0}, HashAlgorithm {1}, HashStrength {2}", sslStream.SslProtocol, sslStream.HashAlgorithm, sslStream.HashStrength);
+                    Log.LogInfoID(LogLevel.Info, ownerID, "SslProxySocket - Remote server was authenticated and connection established. SSL Protocol: {0}, HashAlgorithm {1}, HashStrength {2}", sslStream.SslProtocol, sslStream.HashAlgorithm, HashStrengthOf(sslStream));
                     if (startListening)
                         this.ListenForData();
                 }
@@ -109,9 +109,9 @@ namespace RenneDor
                     return false;                    
                 }
 
-                sslStream = new SslStream(tcpClient.GetStream(), false, new RemoteCertificateValidationCallback(ValidateServerCertificate), null);
+                sslStream = new ConcurrentSslStream(tcpClient.GetStream(), false, new RemoteCertificateValidationCallback(ValidateServerCertificate), null);
                 sslStream.AuthenticateAsClient(RemoteServerAddress, null, protocol, ProxyMonitor.proxyConfiguration.CheckForCertificateRevocation);
-                Log.LogInfoID(LogLevel.Info, ownerID, "SslProxySocket: remote server was authenticated and connection established. Ssl Protocol: {0}, HashAlgorithm {1}, HashStrength {2}", sslStream.SslProtocol, sslStream.HashAlgorithm, sslStream.HashStrength);
+                Log.LogInfoID(LogLevel.Info, ownerID, "SslProxySocket: remote server was authenticated and connection established. Ssl Protocol: {0}, HashAlgorithm {1}, HashStrength {2}", sslStream.SslProtocol, sslStream.HashAlgorithm, HashStrengthOf(sslStream));
                 ListenForData();
                 IsConnectionSecured = true;
             }

@@ -13,8 +13,13 @@ using Xunit;
 
 namespace ProxyEngine.Tests
 {
-    public class HttpsInspectionTests
+    public class HttpsInspectionTests : IClassFixture<HttpsInspectionTests.CertificateFolder>
     {
+        public sealed class CertificateFolder : IDisposable
+        {
+            public void Dispose() { Directory.Delete(Dir, true); }
+        }
+
         // Made once with openssl: the proxy's CA (pca), an origin CA (oca) and origin certificates.
         static readonly string Dir = MakeCertificates();
 
@@ -109,7 +114,8 @@ namespace ProxyEngine.Tests
                 Assert.Contains("answer to /path", output);
                 Assert.Contains("subject: O=Origin; CN=localhost", output);
                 Assert.Contains("issuer: CN=pca-test-CA", output);
-                Assert.Contains("GET /path HTTP/1.1", proxy.Log());
+                // The proxy logs decrypted data only as a byte count (Log.DecyptedHTTPSDataLoggingEnabled is off).
+                Assert.Contains("HTTPS_DECRYPTION On", proxy.Log());
             }
         }
 
