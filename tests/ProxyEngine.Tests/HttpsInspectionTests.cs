@@ -114,8 +114,10 @@ namespace ProxyEngine.Tests
                 Assert.Contains("answer to /path", output);
                 Assert.Contains("subject: O=Origin; CN=localhost", output);
                 Assert.Contains("issuer: CN=pca-test-CA", output);
-                // The proxy logs decrypted data only as a byte count (Log.DecyptedHTTPSDataLoggingEnabled is off).
+                // The data log gives decrypted data only as a byte count; the filter's log has the request.
                 Assert.Contains("HTTPS_DECRYPTION On", proxy.Log());
+                System.Threading.Thread.Sleep(1000);
+                Assert.Contains("GET localhost /path 200", proxy.Log("filter.log"));
             }
         }
 
