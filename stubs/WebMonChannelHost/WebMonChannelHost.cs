@@ -2,6 +2,7 @@
 // ProxyMonitor activates there (ChainedNegotiateAuthenticatorWrapper, WPADSetup) until Ctrl+C.
 // Arguments: [user [password [domain]]], the default credentials of the chained NTLM client.
 using System;
+using System.IO;
 using System.Net;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
@@ -16,6 +17,11 @@ static class WebMonChannelHost
         if (args.Length > 0)
         {
             ChainedNegotiateAuthenticatorWrapper.DefaultCredentials = new NetworkCredential(args[0], args.Length > 1 ? args[1] : "", args.Length > 2 ? args[2] : Environment.MachineName);
+        }
+        // Under Mono the channel is a Unix socket in the temp folder, which a host that was killed leaves behind.
+        if (Environment.OSVersion.Platform == PlatformID.Unix)
+        {
+            File.Delete(Path.Combine(Path.GetTempPath(), "WebMonChannel"));
         }
         ChannelServices.RegisterChannel(new IpcChannel("WebMonChannel"), false);
         RemotingConfiguration.RegisterActivatedServiceType(typeof(ChainedNegotiateAuthenticatorWrapper));
