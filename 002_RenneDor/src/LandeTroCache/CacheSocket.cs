@@ -102,10 +102,11 @@ namespace LandeTroCache
 
                 byte[] stored = Read(url);
                 int headLength;
-                Dictionary<string, string> headers;
-                if (stored == null || ParseHead(stored, stored.Length, out headLength, out headers) == 0)
+                HTTPResponseInfo2 head;
+                if (stored == null || (head = ReadHead(stored, stored.Length, out headLength)) == null)
                     return 0;
 
+                Dictionary<string, string> headers = head.headers;
                 string cacheControl = RequestCachability.GetHeader(headers, "Cache-Control");
                 double age = (DateTime.UtcNow - File.GetLastWriteTimeUtc(FileName(url))).TotalSeconds;
                 if (!options.NoCache && !RequestCachability.HasDirective(cacheControl, "no-cache") && age < Lifetime(headers, cacheControl, url))
@@ -150,21 +151,20 @@ namespace LandeTroCache
             lock (this)
             {
                 int headLength;
-                Dictionary<string, string> headers;
-                int status = ParseHead(data, size, out headLength, out headers);
+                HTTPResponseInfo2 head = ReadHead(data, size, out headLength);
+                int status = head != null ? head.statusCode : 0;
                 byte[] stored = status == 304 ? Read(url) : null;
                 if (stored != null)
                 {
                     File.SetLastWriteTimeUtc(FileName(url), DateTime.UtcNow);
-                    Dictionary<string, string> storedHeaders;
-                    ParseHead(stored, stored.Length, out headLength, out storedHeaders);
+                    ReadHead(stored, stored.Length, out headLength);
                     transmittor = new ResponseTransmittor(stored, headLength);
                     Log.LogInfo(LogLevel.Info, "Cache: {0} not modified, served from the cache", url);
                     return;
                 }
 
                 Remove(url);
-                if (status != 0 && options != null && options.IsResponseCachable(status, headers) && IsListed(url))
+                if (status != 0 && options != null && options.IsResponseCachable(status, head.headers) && IsListed(url))
                     databaseFull = !Gather(dialog, url, data, size);
                 else
                     databaseFull = status == 304;
@@ -195,18 +195,13 @@ namespace LandeTroCache
         private bool Gather(int dialog, string url, byte[] data, int size)
         {
             PendingResponse response = new PendingResponse { Url = url };
-            Dictionary<string, string> headers;
-            int status = ParseHead(data, size, out response.HeadLength, out headers);
-            if (status == 0)
+            HTTPResponseInfo2 head = ReadHead(data, size, out response.HeadLength);
+            if (head == null)
                 return false;
 
-            string contentLength = RequestCachability.GetHeader(headers, "Content-Length");
-            long length;
-            if (contentLength != null && long.TryParse(contentLength, out length))
-                response.ContentLength = length;
-            string transferEncoding = RequestCachability.GetHeader(headers, "Transfer-Encoding");
-            response.Chunked = transferEncoding != null && transferEncoding.IndexOf("chunked", StringComparison.OrdinalIgnoreCase) >= 0;
-            response.NoBody = status == 204 || status == 304 || status < 200;
+            response.ContentLength = head.contentLength;
+            response.Chunked = head.isMessageChunked;
+            response.NoBody = head.statusCode == 204 || head.statusCode == 304 || head.statusCode < 200;
             pending[dialog] = response;
             return Append(dialog, response, data, size);
         }
@@ -252,8 +247,7 @@ namespace LandeTroCache
                 // the head passed on to the client carries the proxy's Via, which it adds again when serving the copy;
                 // a body that ended with the connection gets its length, as the copy is served on a kept connection
                 int headLength;
-                Dictionary<string, string> headers;
-                ParseHead(response, response.Length, out headLength, out headers);
+                Dictionary<string, string> headers = ReadHead(response, response.Length, out headLength).headers;
                 string head = Latin1.GetString(response, 0, headLength);
                 string newHead = head.Replace("Via: " + ProxyVia + "\r\n", "").Replace(", " + ProxyVia + "\r\n", "\r\n");
                 if (!headers.ContainsKey("Content-Length") && !headers.ContainsKey("Transfer-Encoding"))
@@ -345,28 +339,17 @@ namespace LandeTroCache
             return 0;
         }
 
-        /// <summary>The status of a response head and its headers; 0 when the head is incomplete.</summary>
-        internal static int ParseHead(byte[] data, int size, out int headLength, out Dictionary<string, string> headers)
+        /// <summary>A response's head as HTTPParser2 reads it, and its length; null while the head is incomplete.</summary>
+        private static HTTPResponseInfo2 ReadHead(byte[] data, int size, out int headLength)
         {
-            headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            headLength = -1;
-            string text = Encoding.ASCII.GetString(data, 0, Math.Min(size, 65536));
-            int end = text.IndexOf("\r\n\r\n", StringComparison.Ordinal);
-            if (end < 0)
-                return 0;
-
-            headLength = end + 4;
-            string[] lines = text.Substring(0, end).Split(new[] { "\r\n" }, StringSplitOptions.None);
-            foreach (string line in lines.Skip(1))
+            HTTPResponseInfo2 head = HTTPParser2.ParseResponse(data, size, false, null);
+            if (head == null || !head.isMessageBodyFound)
             {
-                int colon = line.IndexOf(':');
-                if (colon > 0)
-                    headers[line.Substring(0, colon).Trim()] = line.Substring(colon + 1).Trim();
+                headLength = -1;
+                return null;
             }
-
-            string[] statusLine = lines[0].Split(' ');
-            int status;
-            return statusLine.Length > 1 && int.TryParse(statusLine[1], out status) ? status : 0;
+            headLength = size - (head.messageBody != null ? head.messageBody.Length : 0);
+            return head;
         }
     }
 }
