@@ -33,13 +33,11 @@ namespace RenneDor
         public bool PrepareRequestFromResponse(HTTPRequestInfo2 request, HTTPResponseInfo2 response, out string responseToClient)
         {
             responseToClient = null;
-            string challenge = "";
-            foreach (string line in response.headerLines)
+            // the parser joins the values of repeated Proxy-Authenticate headers
+            string challenge;
+            if (!response.headers.TryGetValue("Proxy-Authenticate", out challenge))
             {
-                if (HTTPInfo2.HeaderName(line).Equals("Proxy-Authenticate", StringComparison.OrdinalIgnoreCase))
-                {
-                    challenge += (challenge.Length > 0 ? ", " : "") + line.Substring(line.IndexOf(':') + 1).Trim();
-                }
+                challenge = "";
             }
             Log.LogInfoID(LogLevel.Info, dialogID, "Chained proxy asks for authentication: {0} (stage {1}, step {2})", challenge, stage, step);
 

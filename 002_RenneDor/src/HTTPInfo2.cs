@@ -82,7 +82,7 @@ namespace RenneDor
             }
         }
 
-        internal static string HeaderName(string line)
+        private static string HeaderName(string line)
         {
             int colon = line.IndexOf(':');
             return colon < 0 ? line.Trim() : line.Substring(0, colon).Trim();

@@ -46,7 +46,7 @@ namespace LandeTroCache
                 GetHeader(responseHeaders, "Last-Modified") != null;
         }
 
-        // header dictionaries of the parser and of the cache ignore case
+        // the parser's header dictionaries ignore case
         internal static string GetHeader(Dictionary<string, string> headers, string name)
         {
             string value;
