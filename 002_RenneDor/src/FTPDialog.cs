@@ -69,24 +69,22 @@ namespace RenneDor
         /// </summary>
         public static string[] GetBasicCredentials(HTTPRequestInfo2 request)
         {
-            foreach (var header in request.headers)
+            string authorization;
+            if (!request.headers.TryGetValue("Authorization", out authorization) ||
+                !authorization.Trim().StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
             {
-                if (string.Equals(header.Key, "Authorization", StringComparison.OrdinalIgnoreCase) &&
-                    header.Value.Trim().StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
-                {
-                    try
-                    {
-                        string decoded = Encoding.UTF8.GetString(Convert.FromBase64String(header.Value.Trim().Substring(6).Trim()));
-                        int colon = decoded.IndexOf(':');
-                        return colon < 0 ? new[] { decoded, "" } : new[] { decoded.Substring(0, colon), decoded.Substring(colon + 1) };
-                    }
-                    catch (FormatException)
-                    {
-                        return null;
-                    }
-                }
+                return null;
             }
-            return null;
+            try
+            {
+                string decoded = Encoding.UTF8.GetString(Convert.FromBase64String(authorization.Trim().Substring(6).Trim()));
+                int colon = decoded.IndexOf(':');
+                return colon < 0 ? new[] { decoded, "" } : new[] { decoded.Substring(0, colon), decoded.Substring(colon + 1) };
+            }
+            catch (FormatException)
+            {
+                return null;
+            }
         }
 
         /// <summary>
