@@ -29,6 +29,7 @@ public partial class WebFilterInterface : IDisposable
         {
             m_sessions = new Dictionary<int, WebSession>();
         }
+        System.Threading.Interlocked.Increment(ref m_interfaceCount);
 
         if (loadFilter)
         {
@@ -46,21 +47,28 @@ public partial class WebFilterInterface : IDisposable
     }
     private static Dictionary<int, WebSession> m_sessions = null;
     private static string m_lockVar = "Lock var";
+    // The interfaces sharing m_sessions and the filter: the last one to go frees them.
+    private static int m_interfaceCount = 0;
+    private bool m_freed = false;
 
     //do our class cleanup to prevent memory leaks
     void FreeFunctions()
     {
         LANDETROLog.LogInfo(SourceFile, "WebFilterInterface::!WebFilterInterface", -1, "Destroying web filter interface");
 
-        // Must run before the map is cleared, because it walks m_sessions and disposes each
-        // session.
-        DiscardAllSessions();
-
-        m_sessions = null;
-
-        if (Module1.aiv())
+        m_freed = true;
+        if (0 == System.Threading.Interlocked.Decrement(ref m_interfaceCount))
         {
-            Module1.aiw();
+            // Must run before the map is cleared, because it walks m_sessions and disposes each
+            // session.
+            DiscardAllSessions();
+
+            m_sessions = null;
+
+            if (Module1.aiv())
+            {
+                Module1.aiw();
+            }
         }
 
         LANDETROLog.LogInfo(SourceFile, "WebFilterInterface::!WebFilterInterface", -1, "Filter interface destroyed");
@@ -68,8 +76,8 @@ public partial class WebFilterInterface : IDisposable
 
     void detaching()
     {
-        // A null map means cleanup has already run, so a repeated Dispose(true) does nothing.
-        if (null != m_sessions)
+        // Cleanup runs once an interface, so a repeated Dispose(true) does nothing.
+        if (!m_freed)
         {
             FreeFunctions();
         }

@@ -209,6 +209,17 @@ namespace ProxyEngine.Tests
         }
 
         [Fact]
+        public void DisposingOneInterfaceKeepsTheSessionsOfAnother()
+        {
+            var first = new WebFilterInterface(false);
+            var second = new WebFilterInterface(false);
+            WebFilterInterface.GetOrAddSession(9);
+            first.Dispose();
+            Assert.NotNull(WebFilterInterface.GetSession(9));
+            second.Dispose();
+        }
+
+        [Fact]
         public void NotificationsAndMemoryFollowTheSession()
         {
             var filter = new ScriptFilter { Flags = SF_NOTIFY_PREPROC_HEADERS | SF_NOTIFY_END_OF_REQUEST };
