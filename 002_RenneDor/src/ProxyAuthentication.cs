@@ -52,7 +52,7 @@ namespace RenneDor
                         domain = Environment.UserDomainName;
                     }
 
-                    if (null != domain && domain.Contains("NT_AUTHORITY"))
+                    if (null != domain && domain.Contains("NT AUTHORITY"))
                     {
                         domain = Environment.MachineName;
                     }
@@ -315,7 +315,6 @@ namespace RenneDor
                 {
                     // the master proxy server is configured to not do authentication for these kind of requests
                     Log.LogInfoID(LogLevel.Info, dialogID, "Server {0} is on the white list of hosts for which proxy authentication is not needed", requestDefinition.serverName);
-                    isAuthenticationRequired = false;
                     return true;
                 }
 
@@ -549,6 +548,7 @@ namespace RenneDor
             catch (Exception e)
             {
                 Log.LogInfoID(LogLevel._Error, "N/A", "ERROR unexpected error authenticating BASIC client: {0}, {1}", e.Message, e.StackTrace);
+                messageToSendToClient = basicErrorMessage;
             }
 
             return false;

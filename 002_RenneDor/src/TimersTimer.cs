@@ -15,6 +15,11 @@ namespace RenneDor
     {
         private Timer timer = new Timer();
 
+        public TimersTimer()
+        {
+            timer.Elapsed += Timer_Elapsed;
+        }
+
         public event Action ElapsedHandler;
 
         public double Interval
@@ -38,7 +43,6 @@ namespace RenneDor
             set
             {
                 timer.AutoReset = value;
-                timer.Elapsed += Timer_Elapsed;
             }
         }
 

@@ -64,7 +64,12 @@ namespace ProxyEngine.Tests
                 }
                 using (var proxy = Start("<AuthenticationType>BasicAuthentication</AuthenticationType><HostsThatWillNotBeAuthenticated>" +
                     "<string>0.0.1</string></HostsThatWillNotBeAuthenticated>"))
-                    Assert.Contains("hello", Curl(proxy, "127.0.0.5", "", origin));
+                {
+                    // the listed host passes; a host off the list, later on the same connection, is asked for credentials
+                    string both = Loopback.Curl("-i --interface 127.0.0.5 -x 127.0.0.1:" + proxy.Port + " http://127.0.0.1:" + origin.Port + "/a http://localhost:" + origin.Port + "/a");
+                    Assert.Contains("hello", both);
+                    Assert.Contains("407", both);
+                }
             }
         }
 
@@ -149,6 +154,20 @@ namespace ProxyEngine.Tests
         {
             public DateTime Now = new DateTime(2020, 1, 1);
             public DateTime GetCurrentTime() { return Now; }
+        }
+
+        [Fact]
+        public void TimerTicksOnceWhateverItsAutoResetSettings()
+        {
+            var timer = new TimersTimer { Interval = 50 };
+            int ticks = 0;
+            timer.ElapsedHandler += () => Interlocked.Increment(ref ticks);
+            timer.AutoReset = false;
+            timer.AutoReset = false;
+            timer.Start();
+            Thread.Sleep(500);
+            timer.Dispose();
+            Assert.Equal(1, ticks);
         }
 
         [Fact]
