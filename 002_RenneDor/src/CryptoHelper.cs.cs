@@ -29,16 +29,16 @@ namespace RenneDor
             DataReceivedHandler decryptedDataHandler,
             byte[] connectResponseMessage,
             string ownerID)
-            : this(SslProtocols.Default,
+            : this(SslProtocols.Tls12,
             encryptedDataHandler,
             decryptedDataHandler,
             connectResponseMessage,
             ownerID)
         {
         }
-        //by default SslProtocols.Default is used.
+        //by default SslProtocols.Tls12 is used.
         //A different value can be passed through the constructor.
-        SslProtocols enableSslProtocols = SslProtocols.Default;
+        SslProtocols enableSslProtocols = SslProtocols.Tls12;
         string ownerID = "";
 
         /// <param name="encryptedDataHandler">Callback for the encrypted data.
@@ -116,7 +116,7 @@ namespace RenneDor
                 }
 
                 sslstream.AuthenticateAsServer(serverCertificate, clientCertificateRequired, this.enableSslProtocols, true);
-                Log.LogInfoID(LogLevel.Info, ownerID, "DataDecryptor: Client connection Ssl authentication succedded.  Ssl Protocol: {0}, HashAlgorithm {1}, HashStrength {2}", sslstream.SslProtocol, sslstream.HashAlgorithm, sslstream.HashStrength);
+                Log.LogInfoID(LogLevel.Info, ownerID, "DataDecryptor: Client connection Ssl authentication succedded.  Ssl Protocol: {0}, HashAlgorithm {1}, HashStrength {2}", sslstream.SslProtocol, sslstream.HashAlgorithm, ProxySocket.HashStrengthOf(sslstream));
             }
             catch (Win32Exception wex)
             {
@@ -192,6 +192,7 @@ namespace RenneDor
                 {
                     Log.LogInfoID(LogLevel.Warning, ownerID, "DataDecryptor: Reading from sslstream failed with message: {0}. Inner Exception: {1}. Closing the connection", ex.Message, ex.InnerException.Message);
                 }
+                TriggerSessionStop();
             }
             finally
             {
@@ -387,7 +388,10 @@ namespace RenneDor
                 Exception ex = null;
                 byte[] data = new byte[count];
                 Buffer.BlockCopy(buffer, offset, data, 0, count);
-                encryptedDataHandler(data, data.Length, false, ref ex);
+                if (!encryptedDataHandler(data, data.Length, false, ref ex))
+                {
+                    throw new IOException("The encrypted data could not be sent", ex);
+                }
             }
         }
         public void StoreIntoBuffer(byte[] data, int bytesRead)

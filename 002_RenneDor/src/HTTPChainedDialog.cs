@@ -425,10 +425,13 @@ namespace RenneDor
 													WaitCallback printSsl3Domains = new WaitCallback(delegate(object param)
 													{
 														StringBuilder sb = new StringBuilder(ProxyMonitor.DomainsToConnectUsingSSL3.Count * 10);
-														foreach (String domain in ProxyMonitor.DomainsToConnectUsingSSL3)
+														lock (ProxyMonitor.DomainsToConnectUsingSSL3)
 														{
-															sb.Append(domain);
-															sb.Append(";");
+															foreach (String domain in ProxyMonitor.DomainsToConnectUsingSSL3)
+															{
+																sb.Append(domain);
+																sb.Append(";");
+															}
 														}
 														Log.LogInfoID(LogLevel.Info, dialogID, "Ssl3 will be used for {0}", sb.ToString());
 													});
@@ -939,7 +942,12 @@ namespace RenneDor
             {
                 byte[] dataFromServerInClear = sslSocket.ReceiveDataInClear();
 
-                if (dataFromServerInClear != null)
+                // no data means the connection was closed, so headers that are still incomplete never end
+                if (dataFromServerInClear == null || dataFromServerInClear.Length == 0)
+                {
+                    respInfo = null;
+                }
+                else
                 {
                     #region update cache
                     if (sslResponse == null)
@@ -1020,6 +1028,7 @@ namespace RenneDor
                                     chainedSslSocket = new SslProxySocket(requestDefinition.serverName, requestDefinition.serverPort.ToString(),
                                         ProxyMonitor.proxyConfiguration.ChainedProxyName, ProxyMonitor.proxyConfiguration.ChainedProxyPort,
                                         this.dialogID, ProcessDataFromServer, null);
+                                    serverSocket = chainedSslSocket;
                                 }
 
                                 //now re-assemble the original request
@@ -1248,7 +1257,7 @@ namespace RenneDor
 						responseSentToClient =
 						string.Format(
 							"HTTP/1.1 502 Proxy error (Chained proxy {2} cannot be contacted)\r\nProxy-agent: RenneDor/1.1\r\nContent-Type: text/html\r\nConnection: close\r\nProxy-Connection: close\r\nContent-Length: {0}\r\n\r\n{1}\r\n",
-							message.Length + 2, message, ProxyMonitor.proxyConfiguration.ChainedProxyName);
+							Encoding.UTF8.GetByteCount(message) + 2, message, ProxyMonitor.proxyConfiguration.ChainedProxyName);
 
 					    byte[] responseBuffer = System.Text.Encoding.UTF8.GetBytes(responseSentToClient);
 						Log.LogInfoID(LogLevel._Error, dialogID,

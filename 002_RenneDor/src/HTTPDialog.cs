@@ -567,7 +567,7 @@ namespace RenneDor
 						// URL not valid
 						if (parseResult == RequestParseResult.URLNotValid)
 						{
-							string _400 = "HTTP/1.1 403 Forbidden\r\nVia: 1.1 LANDETRO WebMonitor Proxy\r\nPragma: no-cache\r\nCache-Control: no-cache\r\nConnection: close\r\n\r\nThe request is not properly formatted";
+							string _400 = "HTTP/1.1 400 Bad Request\r\nVia: 1.1 LANDETRO WebMonitor Proxy\r\nPragma: no-cache\r\nCache-Control: no-cache\r\nConnection: close\r\n\r\nThe request is not properly formatted";
 							this.SendDataToClient(_400);
 
 							this.thisIsTheLastRequestFromClient = true;
@@ -1362,12 +1362,12 @@ namespace RenneDor
 										else
 										{
 											this.PostProcessResponseFromServer();
-										}
 
-										tbuff = responseDefinition.RecomposeRequest();
-										tdataSize = tbuff.Length;
-										payload = responseDefinition.messageBody;
-										payloadSize = payload == null ? 0 : payload.Length;
+											tbuff = responseDefinition.RecomposeRequest();
+											tdataSize = tbuff.Length;
+											payload = responseDefinition.messageBody;
+											payloadSize = payload == null ? 0 : payload.Length;
+										}
 									}
 
 
@@ -2918,7 +2918,7 @@ namespace RenneDor
 
 				if (!this.SendDataToClient(data, data.Length))
 				{
-					return false;
+					result = false;
 				}
 			}
 			catch (Exception eError)
@@ -3136,10 +3136,13 @@ namespace RenneDor
 								{
 									System.Text.StringBuilder currBuilder = new System.Text.StringBuilder(ProxyMonitor.DomainsToConnectUsingSSL3.Count * 10);
 
-									foreach (var currDomain in ProxyMonitor.DomainsToConnectUsingSSL3)
+									lock (ProxyMonitor.DomainsToConnectUsingSSL3)
 									{
-										currBuilder.Append(currDomain);
-										currBuilder.Append(";");
+										foreach (var currDomain in ProxyMonitor.DomainsToConnectUsingSSL3)
+										{
+											currBuilder.Append(currDomain);
+											currBuilder.Append(";");
+										}
 									}
 									Log.LogInfoID(LogLevel.Info, this.dialogID, "Ssl3 will be used for {0}", currBuilder.ToString());
 								});

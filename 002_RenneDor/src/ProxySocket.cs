@@ -30,7 +30,7 @@ namespace RenneDor
             protected set;
         }
 
-        private SslProtocols SslProtocolForClients = SslProtocols.Tls12 | SslProtocols.Tls11 | SslProtocols.Default;
+        private SslProtocols SslProtocolForClients = SslProtocols.Tls12;
 
         private DateTime   lastCompletedOperation = DateTime.Now;
         public  object lastCompletedOperationLock = new object();
@@ -187,7 +187,7 @@ namespace RenneDor
         }
 
         // Mono throws on SslStream.HashStrength for AEAD cipher suites (no separate MAC): 0 is logged then.
-        protected static int HashStrengthOf(SslStream sslStream)
+        internal static int HashStrengthOf(SslStream sslStream)
         {
             try
             {
@@ -369,6 +369,10 @@ namespace RenneDor
             catch (SocketException socEx)
             {
                 Log.LogInfoID(LogLevel.Info, ownerID, "Connection with server {0}:{1} could not be established. {2}", remoteServer, remotePort, socEx.Message);
+                if (connectionSocket != null)
+                {
+                    connectionSocket.Close();
+                }
 
                 constructorException = socEx;
             }
@@ -738,7 +742,6 @@ namespace RenneDor
                     }
                 }
 
-                Interlocked.Increment(ref numberOfPacketsOnPipe);
                 return true;
             }
             catch (Exception ex)
@@ -831,8 +834,7 @@ namespace RenneDor
                     state = asyncRes.AsyncState;
                 }
 
-                Interlocked.Decrement(ref numberOfPacketsOnPipe);
-                if(numberOfPacketsOnPipe == 0)
+                if(Interlocked.Decrement(ref numberOfPacketsOnPipe) == 0)
                 {
                     noPacketsOnPipe.Set();
                 }

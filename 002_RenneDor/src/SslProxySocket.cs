@@ -156,7 +156,7 @@ namespace RenneDor
             for (int i = 0; i < chain.ChainStatus.Length; i++)
                 certificateStatus += chain.ChainStatus[i].StatusInformation + ", ";
 
-            string certInfo = String.Format("Certificate details: Serial number {0}; Subject {1}; Issuer {2}; Effective date {3}; Expiration date {4}.",
+            string certInfo = certificate == null ? String.Empty : String.Format("Certificate details: Serial number {0}; Subject {1}; Issuer {2}; Effective date {3}; Expiration date {4}.",
                 certificate.GetSerialNumberString(), certificate.Subject, certificate.Issuer, certificate.GetEffectiveDateString(), certificate.GetExpirationDateString());
 
             Log.LogInfoID(LogLevel.Info, ownerID, "SslProxySocket - Server certificate validation error: {0}. {1} Status information: {2}.",
@@ -267,7 +267,7 @@ namespace RenneDor
 
                     if (bytesReceived < 0)
                     {
-                        Log.LogInfoID(LogLevel.Warning, ownerID, "EVENT: SslProxySocket - could not complete data reception from {1}, error: {0}", endPointType);
+                        Log.LogInfoID(LogLevel.Warning, ownerID, "EVENT: SslProxySocket - could not complete data reception from {0}", endPointType);
 
                         bytesReceived = 0;
                         isActive = false;
@@ -306,6 +306,7 @@ namespace RenneDor
                                 Log.LogInfoID(LogLevel._Error, ownerID, "ERROR: SslProxySocket - begin receiving more data  {0}, {1}", ex.Message, ex.StackTrace);
                                 
                                 IsListening = false;
+                                isActive = false;
                             }
                         }
                         else
@@ -371,7 +372,7 @@ namespace RenneDor
                     if (!sendPending)
                     {
                         sendPending = true;
-                        sslStream.BeginWrite(data, 0, length, new AsyncCallback(SendDataDone), signalWhenDataSent);
+                        sslStream.BeginWrite(data, 0, length, new AsyncCallback(SendDataDone), new SendOperationDetails(data, length, signalWhenDataSent, ref ex));
                         Interlocked.Increment(ref numberOfPacketsOnPipe);
                     }
                     else
@@ -413,12 +414,14 @@ namespace RenneDor
                     return; // we are not ready
                 }
 
-                bool signalWhenDataSent = (bool)asyncRes.AsyncState;
+                SendOperationDetails sentOperation = (SendOperationDetails)asyncRes.AsyncState;
+                bool signalWhenDataSent = sentOperation.signalWhenDataSentIsComplete;
 
                 int sentBytes = 0;
                 try
                 {
                     sslStream.EndWrite(asyncRes);
+                    sentBytes = sentOperation.dataLength;
                 }
                 catch (Exception ex)
                 {
@@ -428,7 +431,7 @@ namespace RenneDor
 
                 if (sentBytes < 0)
                 {
-                    Log.LogInfoID(LogLevel.Warning, ownerID, "ERROR: SslProxySocket - Could not complete sending request from {1}", endPointType);
+                    Log.LogInfoID(LogLevel.Warning, ownerID, "ERROR: SslProxySocket - Could not complete sending request from {0}", endPointType);
 
                     Close(false);
                     
@@ -460,12 +463,13 @@ namespace RenneDor
                                 tcpClient.Close();
                                 return;
                             }
-                            sslStream.BeginWrite(details.dataToSend, 0, details.dataLength, new AsyncCallback(SendDataDone), details.signalWhenDataSentIsComplete);
+                            sslStream.BeginWrite(details.dataToSend, 0, details.dataLength, new AsyncCallback(SendDataDone), details);
                             Interlocked.Increment(ref numberOfPacketsOnPipe);
                         }
                         catch (Exception excp)
                         {
                             details.sendException = excp;
+                            sendPending = false;
                             Log.LogInfoID(LogLevel._Error, ownerID, "ERROR: SslProxySocket, SendDataDone - unexpected error sending data to {2}. Error: {0}, {1}", excp.Message, excp.StackTrace, endPointType);
                         }                    
                     }

@@ -118,7 +118,55 @@ namespace ProxyEngine.Tests
                 Assert.Contains("HTTPS_DECRYPTION On", proxy.Log());
                 System.Threading.Thread.Sleep(1000);
                 Assert.Contains("GET localhost /path 200", proxy.Log("filter.log"));
+
+                // the bridge refuses a client that offers only TLS 1.0
+                using (var client = new TcpClient("127.0.0.1", proxy.Port))
+                {
+                    var stream = client.GetStream();
+                    stream.ReadTimeout = 15000;
+                    byte[] connect = Encoding.ASCII.GetBytes("CONNECT localhost:" + origin.Port + " HTTP/1.1\r\n\r\n");
+                    stream.Write(connect, 0, connect.Length);
+                    Assert.StartsWith("HTTP/1.1 200", Loopback.ReadMessage(stream));
+                    Assert.ThrowsAny<IOException>(() => new SslStream(stream, false, (s, c, ch, e) => true).AuthenticateAsClient("localhost", null, SslProtocols.Tls, false));
+                }
             }
+        }
+
+        /// <summary>
+        /// A CryptoHelper (made with the given protocols, or its default) decrypting what a loopback client
+        /// sends after its handshake: a record that does not decrypt. True when the owner is told the session ended.
+        /// </summary>
+        static bool EndsAfterABrokenRecord(SslProtocols client, SslProtocols? helperProtocols)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using (var tcp = new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port))
+            using (var socket = listener.AcceptTcpClient())
+            {
+                listener.Stop();
+                var ended = new ManualResetEventSlim();
+                RenneDor.EncryptedDataHandler send = (byte[] data, int length, bool signal, ref Exception ex) => { socket.GetStream().Write(data, 0, length); return true; };
+                RenneDor.DataReceivedHandler owner = (data, length) => { if (length == 0) { ended.Set(); socket.Close(); } };
+                var helper = helperProtocols == null ? new RenneDor.CryptoHelper(send, owner, null, "test") : new RenneDor.CryptoHelper(helperProtocols.Value, send, owner, null, "test");
+                new Thread(() =>
+                {
+                    try { var buffer = new byte[4096]; int n; while ((n = socket.GetStream().Read(buffer, 0, buffer.Length)) > 0) helper.DecryptAndSendToProcessing(buffer, n); }
+                    catch (Exception) { }
+                }) { IsBackground = true }.Start();
+                helper.StartDecryptionThread(new X509Certificate2(Path.Combine(Dir, "good.pfx"), "x"));
+                new SslStream(tcp.GetStream(), false, (s, c, ch, e) => true).AuthenticateAsClient("localhost", null, client, false);
+                byte[] broken = { 23, 3, 3, 0, 32 };
+                Array.Resize(ref broken, 37);
+                tcp.GetStream().Write(broken, 0, broken.Length);
+                return ended.Wait(10000);
+            }
+        }
+
+        [Fact]
+        public void CryptoHelperRefusesTls10AndTellsItsOwnerWhenAReadFails()
+        {
+            Assert.ThrowsAny<IOException>(() => EndsAfterABrokenRecord(SslProtocols.Tls, null));
+            Assert.True(EndsAfterABrokenRecord(SslProtocols.Tls12, SslProtocols.Tls12));
         }
 
         [Fact]

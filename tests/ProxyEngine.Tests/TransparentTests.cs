@@ -108,6 +108,8 @@ namespace ProxyEngine.Tests
                     var answer = new MemoryStream();
                     stream.CopyTo(answer);
                     Assert.Equal(new byte[] { 21, 3, 1, 0, 2, 2, 40 }, answer.ToArray());
+                    // the alert is sent synchronously, so nothing is left counted on the pipe at the close
+                    Assert.DoesNotContain("messages on pipe", proxy.Log());
                 }
             }
         }
