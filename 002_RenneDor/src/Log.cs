@@ -86,8 +86,9 @@ namespace RenneDor
                         }
                     }
                     FileInfo dataFileInfo = new FileInfo(folderPath + @"\" + dataFileName);
-                    // Either mode leaves the data log empty at start.
+                    // Either mode leaves the data log empty at start, so its count starts again.
                     logData2 = new FileStream(folderPath + @"\" + dataFileName, dataFileInfo.Exists ? FileMode.Truncate : FileMode.Create);
+                    dataLogsLength = 0;
                 }
                 catch (Exception ex)
                 {
@@ -200,8 +201,8 @@ namespace RenneDor
             }
             try
             {
-                // Post-increment means the very first call, at lineNo 0, also checks the size.
-                if (lineNo++ % 100 == 0)
+                // The count before the increment is used, so the very first call, at lineNo 0, also checks the size.
+                if ((Interlocked.Increment(ref lineNo) - 1) % 100 == 0)
                 {
                     try
                     {
@@ -242,7 +243,7 @@ namespace RenneDor
             }
             try
             {
-                if (lineNo++ % 100 == 0)
+                if ((Interlocked.Increment(ref lineNo) - 1) % 100 == 0)
                 {
                     try
                     {

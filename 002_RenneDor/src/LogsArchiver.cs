@@ -112,8 +112,12 @@ namespace RenneDor
             if (_IsExtended)
             {
                 // LogName must be the file that sourceStream writes to. An archive with the same
-                // name is overwritten.
-                File.Copy(LogName, ArchiveName, true);
+                // name is overwritten. The log is read sharing write, since its writer holds it open.
+                using (FileStream log = new FileStream(LogName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                using (FileStream archive = new FileStream(ArchiveName, FileMode.Create))
+                {
+                    log.CopyTo(archive);
+                }
             }
             // Truncation happens even when not extended, so the content is then simply dropped.
             sourceStream.SetLength(0);

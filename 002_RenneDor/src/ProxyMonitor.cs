@@ -94,10 +94,8 @@ namespace RenneDor
 
                 runnningPath = (string) productKey.GetValue("Path");
                 logPath = (string) productKey.GetValue("logdir");
-                // The casts expect DWORD values. If "debug" is missing, the cast throws and
-                // control jumps to the catch, which skips the remaining optional values so they
-                // keep their defaults.
-                debugValue = (int) productKey.GetValue("debug");
+                // The casts expect DWORD values. A missing "debug" value leaves it at 0.
+                debugValue = (int) productKey.GetValue("debug", debugValue);
                 
                 object objExtendedLogging = productKey.GetValue("extendedlogging");
                 if (objExtendedLogging != null)
@@ -296,9 +294,9 @@ namespace RenneDor
             {
                 using (var file = new FileStream(configFilePath, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
-                    // Only the first 65535 bytes are read, and the whole buffer is hashed, so
-                    // bytes past that length do not affect the hash.
-                    file.Read(content, 0, 65535);
+                    // The whole file is read and hashed.
+                    content = new byte[file.Length];
+                    file.Read(content, 0, content.Length);
                     shouldRetryLoad = false;
                 }
             }
@@ -396,7 +394,7 @@ namespace RenneDor
                     }
 
                     if (string.IsNullOrEmpty(proxyConfiguration.ProxyCachePath))
-                        proxyConfiguration.ProxyCachePath = logDataChangeDetector.Path + "HttpCache";
+                        proxyConfiguration.ProxyCachePath = Path.Combine(logDataChangeDetector.Path, "HttpCache");
 
                     if (proxyConfiguration.IsCacheActive)
                     {
@@ -682,6 +680,7 @@ namespace RenneDor
 
         public void Stop()
         {
+            configChangeDetector.EnableRaisingEvents = false;
             Inactivate();
             // webFilter is static and disposed only here, so Stop ends the monitor for good,
             // unlike Inactivate, which a reload can follow.

@@ -44,6 +44,10 @@ namespace RenneDor
                 catch (Exception ex)
                 {
                     lastError = string.Format("ERROR: exception creating master listening socket on {2}:{3}, error {0}, {1}", ex.Message, ex.StackTrace, ip.ToString(), masterPort.ToString());
+                    if (connectionSocket != null)
+                    {
+                        connectionSocket.Close();
+                    }
                     connectionSocket = null;
                 }
 
@@ -119,17 +123,26 @@ namespace RenneDor
                             {
                                 SessionBegins(acceptedSocketConnection, isTransparentMode);
                             }
+                            else
+                            {
+                                acceptedSocketConnection.Close();
+                            }
                         }
                         catch (Exception e)
                         {
                             Log.LogInfo(LogLevel._Error, "ERROR: exception raising session begin event {0}, {1} ", e.Message, e.StackTrace);
+                            acceptedSocketConnection.Close();
                         }
                     }
                 }
             }
             catch (Exception)
             {
-				// the socket accept fails when you call Stop Proxy
+				// the socket accept fails when you call Stop Proxy; while it is meant to run, a new thread listens on
+                if (!stopListener)
+                {
+                    StartListening();
+                }
             }
 
             Log.LogInfo(LogLevel.Info, "Listening thread ended");
