@@ -29,8 +29,9 @@ namespace ProxyEngine.Tests
                 Assert.EndsWith("\r\n\r\nhello", answers[0]);
                 Assert.EndsWith("4\r\necho\r\n7\r\n:x=1234\r\n0\r\n\r\n", answers[1]);
                 foreach (string answer in answers) Assert.Contains("Via: 1.1 LANDETROWebMonitorProxy", answer);
-                Assert.StartsWith("GET /a HTTP/1.1", origin.Requests[0]);
-                Assert.StartsWith("POST /b HTTP/1.1", origin.Requests[1]);
+                // the two requests reach the origin on two connections, in either order
+                Assert.Contains(origin.Requests, request => request.StartsWith("GET /a HTTP/1.1"));
+                Assert.Contains(origin.Requests, request => request.StartsWith("POST /b HTTP/1.1"));
 
                 // curl sends its second request on the same connection
                 string proxyOption = " -x http://127.0.0.1:" + proxy.Port + " ";
