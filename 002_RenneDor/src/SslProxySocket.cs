@@ -156,7 +156,7 @@ namespace RenneDor
             for (int i = 0; i < chain.ChainStatus.Length; i++)
                 certificateStatus += chain.ChainStatus[i].StatusInformation + ", ";
 
-            string certInfo = certificate == null ? String.Empty : String.Format("Certificate details: Serial number {0}; Subject {1}; Issuer {2}; Effective date {3}; Expiration date {4}.",
+            string certInfo = String.Format("Certificate details: Serial number {0}; Subject {1}; Issuer {2}; Effective date {3}; Expiration date {4}.",
                 certificate.GetSerialNumberString(), certificate.Subject, certificate.Issuer, certificate.GetEffectiveDateString(), certificate.GetExpirationDateString());
 
             Log.LogInfoID(LogLevel.Info, ownerID, "SslProxySocket - Server certificate validation error: {0}. {1} Status information: {2}.",
