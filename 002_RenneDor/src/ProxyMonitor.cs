@@ -258,7 +258,7 @@ namespace RenneDor
         private string GetConfigFileMD5()
         {
             string configFileMD5 = string.Empty;
-            var content = new byte[65535];
+            byte[] content = null;
             bool shouldRetryLoad = true;
             var retriesCount = 0;
             bool loadSucceeded = false;
