@@ -52,7 +52,7 @@ public class WebRequest : IDisposable
 		GC.SuppressFinalize(this);
 	}
 
-	protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+	protected virtual void Dispose(bool disposing)
 	{
 		// Only the Dispose path checks the -1 marker. The finalizer releases directly.
 		if (disposing)
@@ -75,8 +75,8 @@ public class WebRequest : IDisposable
 
 	private unsafe void ReleaseMemory()
 	{
-		LANDETROLog.LogInfo(SourceFile, "WebRequest::!WebRequest", m_parentSessionId, "Cleaning up after a request", new object[0]);
-		LANDETROLog.LogInfo(SourceFile, "WebRequest::!WebRequest", m_parentSessionId, "Releasing {0} blocks of memory", new object[] { m_allocatedMemory.Count });
+		LANDETROLog.LogInfo(SourceFile, "WebRequest::!WebRequest", m_parentSessionId, "Cleaning up after a request");
+		LANDETROLog.LogInfo(SourceFile, "WebRequest::!WebRequest", m_parentSessionId, "Releasing {0} blocks of memory", m_allocatedMemory.Count);
 
 		// Each block is freed under the same session id it was allocated with.
 		for (int i = 0; i < m_allocatedMemory.Count; i++)
@@ -208,13 +208,13 @@ public class WebRequest : IDisposable
 	 */
 	public unsafe void* AllocMem(int size)
 	{
-		LANDETROLog.LogInfo(SourceFile, "WebRequest::AllocMem", m_parentSessionId, "Allocating memory ...", new object[0]);
+		LANDETROLog.LogInfo(SourceFile, "WebRequest::AllocMem", m_parentSessionId, "Allocating memory ...");
 		// The size is cast to uint, so -1 becomes 4294967295.
 		IntPtr memptr = new IntPtr(MemoryAllocator.alloc_mem(m_parentSessionId, (uint)size));
-		LANDETROLog.LogInfo(SourceFile, "WebRequest::AllocMem", m_parentSessionId, "Adding to list ...", new object[0]);
+		LANDETROLog.LogInfo(SourceFile, "WebRequest::AllocMem", m_parentSessionId, "Adding to list ...");
 		// The block is recorded so ReleaseMemory frees it. Callers must not free it themselves.
 		m_allocatedMemory.Add(memptr);
-		LANDETROLog.LogInfo(SourceFile, "WebRequest::AllocMem", m_parentSessionId, "Memory allocation completed", new object[0]);
+		LANDETROLog.LogInfo(SourceFile, "WebRequest::AllocMem", m_parentSessionId, "Memory allocation completed");
 		return memptr.ToPointer();
 	}
 
@@ -253,7 +253,6 @@ public class WebRequest : IDisposable
 	/**
 	 * Check if the request headers are modified
 	 */
-	[return: MarshalAs(UnmanagedType.U1)]
 	public bool GetHeadersMod()
 	{
 		// Reading resets the flag. A second call returns false until SetHeader runs again.

@@ -39,7 +39,7 @@ public class WebSession : IDisposable
         LANDETROLog.LogInfo(SourceFile, "WebSession::!WebSession", m_sessionId, "Cleaning up after a session ...");
 
         //the filter context was created with new so we'll destroy it here with delete
-        Module1.delete((void*)m_pFilterContext);
+        Module1.delete(m_pFilterContext);
         m_pFilterContext = null;
 
         LANDETROLog.LogInfo(SourceFile, "WebSession::!WebSession", m_sessionId, "Releasing {0} blocks of memory", m_allocatedMemory.Count);
@@ -222,7 +222,7 @@ public class WebSession : IDisposable
     {
         // The context is created lazily on first use. Both getters return the same block, and
         // GetFilterContext only reinterprets the pointer.
-        if (IntPtr.Zero == new IntPtr(m_pFilterContext))
+        if (null == m_pFilterContext)
         {
             InitFilterContext();
         }
@@ -232,7 +232,7 @@ public class WebSession : IDisposable
 
     public unsafe _HTTP_FILTER_CONTEXT* GetFilterContext()
     {
-        if (IntPtr.Zero == new IntPtr(m_pFilterContext))
+        if (null == m_pFilterContext)
         {
             InitFilterContext();
         }
@@ -424,13 +424,12 @@ public class WebSession : IDisposable
     unsafe void InitFilterContext()
     {
         // Runs only while no context exists, so repeated calls keep the first block.
-        if (IntPtr.Zero == new IntPtr(m_pFilterContext))
+        if (null == m_pFilterContext)
         {
             LANDETROLog.LogInfo(SourceFile, "WebSession::InitFilterContext", m_sessionId, "Initializing filter context");
 
             // 60 bytes hold the 15 ints written below: indexes 0 to 14, times 4 bytes, gives 60.
-            void* rawmemory_pFilterContext = Module1.@new(60u);
-            m_pFilterContext = (_WPX_FILTER_CONTEXT*)rawmemory_pFilterContext;
+            m_pFilterContext = (_WPX_FILTER_CONTEXT*)Module1.@new(60u);
 
             int* context = (int*)m_pFilterContext;
             context[0] = 60; //size of the structure

@@ -1,8 +1,3 @@
-using System.Drawing.Printing;
-using System.Runtime.CompilerServices;
-using System.Security.Permissions;
-using System.Windows.Forms;
-
 namespace msclr
 {
 	internal struct _detail_class
