@@ -207,9 +207,9 @@ namespace RenneDor
                 sslstream.Write(data, 0, length);
                 return true;
             }
-            catch (Exception exported_fnEncryptAndSendToSocketException)
+            catch (Exception ex)
             {
-                e = exported_fnEncryptAndSendToSocketException;
+                e = ex;
                 return false;
             }
         }

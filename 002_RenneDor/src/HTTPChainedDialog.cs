@@ -240,14 +240,14 @@ namespace RenneDor
 					if (cachedData == null)
 					{
 						cachedData = new byte[bytesReceived];
-						Array.ConstrainedCopy( data, 0, cachedData, 0, (int) bytesReceived);
+						Array.ConstrainedCopy( data, 0, cachedData, 0, bytesReceived);
 					}
 					else
 					{
 						//Append the received buffer to the cached buffer
 						int oldCachedDataLen = cachedData.Length;
 						Array.Resize(ref cachedData, oldCachedDataLen + bytesReceived);
-						Array.ConstrainedCopy( data, 0, cachedData, oldCachedDataLen, (int) bytesReceived);
+						Array.ConstrainedCopy( data, 0, cachedData, oldCachedDataLen, bytesReceived);
 					}
 
 
@@ -691,7 +691,7 @@ namespace RenneDor
 												
 
 					if ((requestDefinition.isHTTPSRequest && this.CheckHttpsDataTransferMode == HttpsDataTransferMode.Bridge) ||
-					    this.CheckForClientResponseComplete(originalData, (int) originalBytesReceived, out remainingData))
+					    this.CheckForClientResponseComplete(originalData, originalBytesReceived, out remainingData))
 					{
 						Log.LogInfoID(LogLevel.Info, dialogID, "!Request is complete. The last chunk of payload was received");
 						requestState = DialogState.Complete;
@@ -741,14 +741,14 @@ namespace RenneDor
 						if (cachedData == null)
 						{
 							cachedData = new byte[bytesReceived];
-							Array.ConstrainedCopy( data, 0, cachedData, 0, (int) bytesReceived);
+							Array.ConstrainedCopy( data, 0, cachedData, 0, bytesReceived);
 						}
 						else
 						{
 							//Append the received buffer to the cached buffer
 							int oldCachedDataLen = cachedData.Length;
 							Array.Resize(ref cachedData, oldCachedDataLen + bytesReceived);
-							Array.ConstrainedCopy( data, 0, cachedData, oldCachedDataLen, (int) bytesReceived);
+							Array.ConstrainedCopy( data, 0, cachedData, oldCachedDataLen, bytesReceived);
 						}
 
 						#endregion
@@ -934,7 +934,7 @@ namespace RenneDor
 
 
 		#region CONNECT processing
-        public HTTPResponseInfo2 ReadRequestCompleteHeaders(SslProxySocket sslSocket)
+        public HTTPResponseInfo2 ReadResponseCompleteHeaders(SslProxySocket sslSocket)
         {
             HTTPResponseInfo2 respInfo = null;
             byte[] sslResponse = null;
@@ -1000,7 +1000,7 @@ namespace RenneDor
 
 
                     bridgeConnResponse = 
-                        ReadRequestCompleteHeaders(chainedSslSocket);
+                        ReadResponseCompleteHeaders(chainedSslSocket);
 
                     #region authenticate if needed
                     {
@@ -1017,8 +1017,8 @@ namespace RenneDor
                                 chainedAuthenticator = new ChainedAuthenticator(dialogID, this.authenticator);
                             }
 
-                            string dataToSend;
-                            if (chainedAuthenticator.PrepareRequestFromResponse(originalCONNECTRequest, bridgeConnResponse, out dataToSend))
+                            string responseToClient;
+                            if (chainedAuthenticator.PrepareRequestFromResponse(originalCONNECTRequest, bridgeConnResponse, out responseToClient))
                             {
                                 if (bridgeConnResponse.headers.ContainsKey("Connection") && (bridgeConnResponse.headers["Connection"]).EndsWith("close", StringComparison.InvariantCultureIgnoreCase) ||
                                     bridgeConnResponse.headers.ContainsKey("Proxy-Connection") && (bridgeConnResponse.headers["Proxy-Connection"]).EndsWith("close", StringComparison.InvariantCultureIgnoreCase))
@@ -1043,7 +1043,7 @@ namespace RenneDor
                             }
 
 
-                            bridgeConnResponse = ReadRequestCompleteHeaders(chainedSslSocket);
+                            bridgeConnResponse = ReadResponseCompleteHeaders(chainedSslSocket);
 
                         }
 
@@ -1320,7 +1320,7 @@ namespace RenneDor
 
 				if (ProxyMonitor.proxyConfiguration.SetProxyHTTPHeaders)	
 				{
-					string viaValue = string.Format("1.1 LANDETRO WebMonitor Proxy");// data to be added to http headers
+					string viaValue = "1.1 LANDETRO WebMonitor Proxy";// data to be added to http headers
 					if (requestDefinition.headers.ContainsKey("Via"))			
 					{
 						viaValue = string.Format("{0}, {1}", requestDefinition.headers["Via"], viaValue);

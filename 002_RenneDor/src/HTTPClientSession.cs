@@ -197,9 +197,9 @@ namespace RenneDor
                 // The dialog takes what belongs to its request and returns the rest in leftData. A
                 // true result means its request is still incomplete, so the next buffer from the
                 // client goes to this same dialog instead of a new one.
-                bool sendDataToServer = dialog.ProcessDataFromClient(currentData, bytesToProcess, out leftData);
+                bool requestIncomplete = dialog.ProcessDataFromClient(currentData, bytesToProcess, out leftData);
 
-                if (sendDataToServer) {
+                if (requestIncomplete) {
                     lock (httpDialogs) {
                         lastDialogWithIncompleteRequest = dialog;
                     }

@@ -567,8 +567,8 @@ namespace RenneDor
 						// URL not valid
 						if (parseResult == RequestParseResult.URLNotValid)
 						{
-							string _400 = "HTTP/1.1 400 Bad Request\r\nVia: 1.1 LANDETRO WebMonitor Proxy\r\nPragma: no-cache\r\nCache-Control: no-cache\r\nConnection: close\r\n\r\nThe request is not properly formatted";
-							this.SendDataToClient(_400);
+							string badRequestResponse = "HTTP/1.1 400 Bad Request\r\nVia: 1.1 LANDETRO WebMonitor Proxy\r\nPragma: no-cache\r\nCache-Control: no-cache\r\nConnection: close\r\n\r\nThe request is not properly formatted";
+							this.SendDataToClient(badRequestResponse);
 
 							this.thisIsTheLastRequestFromClient = true;
 							this.StopDialog(true);
@@ -579,13 +579,13 @@ namespace RenneDor
 						}
 						else if (parseResult == RequestParseResult.MethodNotAllowed)
 						{
-							string _405 = "HTTP/1.1 405 Method Not Allowed\r\n" +
+							string methodNotAllowedResponse = "HTTP/1.1 405 Method Not Allowed\r\n" +
 											"Via: 1.1 LANDETRO WebMonitor Proxy\r\n" +
 											"Pragma: no-cache\r\n" +
 											"Cache-Control: no-cache\r\n" +
 											"Connection: close\r\n\r\n" +
 											"The method was not accepted by the proxy. The administrator of the network could correctly guide you to access the desired page.";
-							this.SendDataToClient(_405);
+							this.SendDataToClient(methodNotAllowedResponse);
 
 							this.thisIsTheLastRequestFromClient = true;
 							this.StopDialog(true);
@@ -605,8 +605,8 @@ namespace RenneDor
 									Log.LogInfoID(LogLevel.Info, dialogID, "The request could not parse. NULL");
 								}
 
-								string _400 = "HTTP/1.1 400 Bad Request\r\nVia: 1.1 LANDETRO WebMonitor Proxy\r\nPragma: no-cache\r\nCache-Control: no-cache\r\nConnection: close\r\n\r\nThe request could not be understood by the proxy.";
-								this.SendDataToClient(_400);
+								string badRequestResponse = "HTTP/1.1 400 Bad Request\r\nVia: 1.1 LANDETRO WebMonitor Proxy\r\nPragma: no-cache\r\nCache-Control: no-cache\r\nConnection: close\r\n\r\nThe request could not be understood by the proxy.";
+								this.SendDataToClient(badRequestResponse);
 
 								this.thisIsTheLastRequestFromClient = true;
 								this.StopDialog(true);
@@ -894,7 +894,7 @@ namespace RenneDor
 				if (ProxyMonitor.proxyConfiguration.SetProxyHTTPHeaders)
 				{
 					// format of Via and other proxy headers
-					string proxyVia = string.Format("1.1 LANDETRO WebMonitor Proxy");
+					string proxyVia = "1.1 LANDETRO WebMonitor Proxy";
 
 					if (requestDefinition.headers.ContainsKey("Via"))
 					{
@@ -1203,13 +1203,13 @@ namespace RenneDor
 							return false;
 						}
 
-						if (((string)requestDefinition.headers["URL"] != requestDefinition.httpQuery) || overrideHeaders)
+						if ((requestDefinition.headers["URL"] != requestDefinition.httpQuery) || overrideHeaders)
 						{
 							Log.LogInfoID(LogLevel.Info, dialogID, "OnBeginRequest redirected the request");
 
-							if ((string)requestDefinition.headers["URL"] != requestDefinition.httpQuery)
+							if (requestDefinition.headers["URL"] != requestDefinition.httpQuery)
 							{
-								requestDefinition.httpQuery = (string)requestDefinition.headers["URL"];
+								requestDefinition.httpQuery = requestDefinition.headers["URL"];
 
 								//update also the absolutURL
 								if (requestDefinition.httpQuery.StartsWith("http://") ||
@@ -1307,7 +1307,7 @@ namespace RenneDor
 						// check if response found in cache
 						// start retreive process for this request
 						ResponseTransmittor transmitor = null;
-						RetrieveResult retVal = 0;
+						RetrieveResult retVal = RetrieveResult.RETRIEVE_NOT_FOUND;
 
 						if (CacheSocket.GetInstance() != null)
 						{
@@ -1399,15 +1399,15 @@ namespace RenneDor
 
 									byte[] tbuff = null;
 									byte[] payload = null;
-									byte[] dataToSend1 = data;
-									int bytesToSend1 = bytesToSend;
+									byte[] revalidationRequest = data;
+									int revalidationRequestSize = bytesToSend;
 									int payloadSize = 0;
 
-									transmitor.Transmit(ref dataToSend1, ref bytesToSend1, ref payload, ref payloadSize);
+									transmitor.Transmit(ref revalidationRequest, ref revalidationRequestSize, ref payload, ref payloadSize);
 
 									//again parse the message to obtain the new headers and other modified data
 									RequestParseResult reqResult;
-									requestDefinition = HTTPParser2.ParseRequest(dataToSend1, bytesToSend1, out tbuff, this.clientSocket.IsConnectionSecured, out reqResult);
+									requestDefinition = HTTPParser2.ParseRequest(revalidationRequest, revalidationRequestSize, out tbuff, this.clientSocket.IsConnectionSecured, out reqResult);
 
 									//Yet again update and prepare the request
 									// the rest of request preparation operations
@@ -1831,8 +1831,8 @@ namespace RenneDor
 
 			if (this.IsDecryptedHttpsData && !Log.DecyptedHTTPSDataLoggingEnabled)
 			{
-				int lengt = string.IsNullOrEmpty(lastChunkLineRead) ? 0 : Encoding.UTF8.GetBytes(lastChunkLineRead).Length;
-				Log.LogInfoID(LogLevel.Info, this.dialogID, "Parse state {0}, chunked missing {1}, last line: {2} bytes of HTTPS data ", parseState, chunkedBytesMissing, lengt);
+				int lastLineLength = string.IsNullOrEmpty(lastChunkLineRead) ? 0 : Encoding.UTF8.GetBytes(lastChunkLineRead).Length;
+				Log.LogInfoID(LogLevel.Info, this.dialogID, "Parse state {0}, chunked missing {1}, last line: {2} bytes of HTTPS data ", parseState, chunkedBytesMissing, lastLineLength);
 			}
 			else
 			{
@@ -1963,7 +1963,7 @@ namespace RenneDor
 					
 					bool databaseFull;
 					ResponseTransmittor transmitor = null;
-					bool tempFlaf;
+					bool done;
 					CacheSocket.GetInstance().ProcessRequestedData(this.globalDialogID,
 									this.originalRequest.absolutURL,
 									data,
@@ -1971,11 +1971,11 @@ namespace RenneDor
 									this.originalRequest.requestCacheOptions,
 									out databaseFull,
 									out transmitor,
-									out tempFlaf);
+									out done);
 
 					responseSentToClient = true;
 
-					if (tempFlaf == true)
+					if (done == true)
 					{
 						this.cacheRequestSentToServer = false;
 					}
@@ -2144,15 +2144,15 @@ namespace RenneDor
 
 		protected bool SendResponseDataToClient(byte[] messageToSend, int size, byte[] payload, int payloadSize)
 		{
-			bool boolReturn = true;
+			bool sent = true;
 
 			if (this.invokeISAPI && responseDefinition.statusCode != 100)
 			{
-				boolReturn = this.PassServerDataThroughWebMon(messageToSend, size, payload, payloadSize);
+				sent = this.PassServerDataThroughWebMon(messageToSend, size, payload, payloadSize);
 			}
 			else
 			{
-				boolReturn = this.SendDataToClient(messageToSend, size);
+				sent = this.SendDataToClient(messageToSend, size);
 			}
 
 			if (responseDefinition.statusCode == 100)
@@ -2162,7 +2162,7 @@ namespace RenneDor
 				responseDefinition = null;
 				this.bytesOfPayloadDataProcessedSoFarFromServer = 0;
 				responseState = DialogState.Inactive;
-				return boolReturn;
+				return sent;
 			}
 			else
 			{
@@ -2202,13 +2202,13 @@ namespace RenneDor
 				}
 			}
 
-			return boolReturn;
+			return sent;
 		}
 
 		private void PostProcessResponseFromServer()
 		{
 			// set the Via header
-			string proxyVia = string.Format("1.1 LANDETROWebMonitorProxy");
+			string proxyVia = "1.1 LANDETROWebMonitorProxy";
 
 			if (responseDefinition.headers.ContainsKey("Via"))
 			{
@@ -2402,16 +2402,15 @@ namespace RenneDor
 					// send the data
 					if (chainedDialog != null && serverSocket == null)
 					{
-						string LO = string.Format("SEND_TO_CHAINED_SERVER");
-						Log.LogData2(dialogID, requestBuffer, requestBuffer.Length, LO, this.IsDecryptedHttpsData);
+						Log.LogData2(dialogID, requestBuffer, requestBuffer.Length, "SEND_TO_CHAINED_SERVER", this.IsDecryptedHttpsData);
 
-						byte[] dataToSend1;
-						chainedDialog.ProcessDataFromClient(requestBuffer, requestBuffer.Length, out dataToSend1);
+						byte[] remainingData;
+						chainedDialog.ProcessDataFromClient(requestBuffer, requestBuffer.Length, out remainingData);
 					}
 					else
 					{
-						string LO = string.Format("SEND_TO_SERVER_{0}_from_port_{1}", serverSocket.remoteIP, serverSocket.localEP.Port);
-						Log.LogData2(dialogID, requestBuffer, requestBuffer.Length, LO, this.IsDecryptedHttpsData);
+						string tag = string.Format("SEND_TO_SERVER_{0}_from_port_{1}", serverSocket.remoteIP, serverSocket.localEP.Port);
+						Log.LogData2(dialogID, requestBuffer, requestBuffer.Length, tag, this.IsDecryptedHttpsData);
 
 						if (serverSocket == null)
 						{
@@ -2558,14 +2557,14 @@ namespace RenneDor
 						Log.LogData2(dialogID, responseBuffer, responseBuffer.Length, "SEND_TO_CLIENT", this.IsDecryptedHttpsData);
 						Exception e = null;
 
-						bool sendDataToClient = false;
+						bool dataSent = false;
 
 						if (this.WaitforClientConfirmation())
 						{
 							dataSentToClientEvent.Reset();
-							sendDataToClient = clientSocket.SendData(responseBuffer, responseBuffer.Length, this, ref e);
+							dataSent = clientSocket.SendData(responseBuffer, responseBuffer.Length, this, ref e);
 
-							if (sendDataToClient == true)
+							if (dataSent == true)
 							{
 								if (dataSentToClientEvent.WaitOne(timeToWaitForClientConfirmation) == false) // Arbitrary timeout if the connection is lost in the meanwhile
 								{
@@ -2577,10 +2576,10 @@ namespace RenneDor
 						}
 						else
 						{
-							sendDataToClient = clientSocket.SendData(responseBuffer, responseBuffer.Length, false, ref e);
+							dataSent = clientSocket.SendData(responseBuffer, responseBuffer.Length, false, ref e);
 						}
 
-						if (sendDataToClient == true)
+						if (dataSent == true)
 						{
 							bytesSentToClient += responseBuffer.Length;
 

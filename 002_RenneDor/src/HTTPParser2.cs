@@ -54,9 +54,9 @@ namespace RenneDor
             ReadHeaders(request, lines);
             request.headers["URL"] = request.httpQuery;
 
-            int query = request.httpQuery.IndexOf('?');
-            request.httpQueryWithoutParams = query < 0 ? request.httpQuery : request.httpQuery.Substring(0, query);
-            request.httpQueryParams = query < 0 ? "" : request.httpQuery.Substring(query + 1);
+            int queryStart = request.httpQuery.IndexOf('?');
+            request.httpQueryWithoutParams = queryStart < 0 ? request.httpQuery : request.httpQuery.Substring(0, queryStart);
+            request.httpQueryParams = queryStart < 0 ? "" : request.httpQuery.Substring(queryStart + 1);
 
             result = ReadTarget(request, isSecure);
             if (result != RequestParseResult.Success)
@@ -243,24 +243,24 @@ namespace RenneDor
             }
             else
             {
-                int scheme = target.IndexOf("://", StringComparison.Ordinal);
-                string name = scheme < 0 ? "" : target.Substring(0, scheme).ToLowerInvariant();
-                if (name == "ftp")
+                int schemeEnd = target.IndexOf("://", StringComparison.Ordinal);
+                string scheme = schemeEnd < 0 ? "" : target.Substring(0, schemeEnd).ToLowerInvariant();
+                if (scheme == "ftp")
                 {
                     request.isFtpRequest = true;
                     defaultPort = 21;
                 }
-                else if (name == "https")
+                else if (scheme == "https")
                 {
                     defaultPort = 443;
                 }
-                else if (name != "http")
+                else if (scheme != "http")
                 {
                     return RequestParseResult.URLNotValid;
                 }
                 request.absolutURL = target;
-                int path = target.IndexOfAny(new[] { '/', '?' }, scheme + 3);
-                authority = path < 0 ? target.Substring(scheme + 3) : target.Substring(scheme + 3, path - scheme - 3);
+                int pathStart = target.IndexOfAny(new[] { '/', '?' }, schemeEnd + 3);
+                authority = pathStart < 0 ? target.Substring(schemeEnd + 3) : target.Substring(schemeEnd + 3, pathStart - schemeEnd - 3);
                 authority = authority.Substring(authority.LastIndexOf('@') + 1);
             }
 

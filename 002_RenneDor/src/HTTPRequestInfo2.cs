@@ -47,13 +47,13 @@ namespace RenneDor
             {
                 return;
             }
-            int scheme = target.IndexOf("://", StringComparison.Ordinal);
-            if (scheme < 0)
+            int schemeEnd = target.IndexOf("://", StringComparison.Ordinal);
+            if (schemeEnd < 0)
             {
                 return;
             }
-            int path = target.IndexOf('/', scheme + 3);
-            headers["URL"] = path < 0 ? "/" : target.Substring(path);
+            int pathStart = target.IndexOf('/', schemeEnd + 3);
+            headers["URL"] = pathStart < 0 ? "/" : target.Substring(pathStart);
 
             if (!headers.ContainsKey("Host") && serverName != null)
             {

@@ -59,14 +59,14 @@ namespace RenneDor
         {
             this.sessionFactory = sessionFactory;
 
-            int min1, min2;
-            ThreadPool.GetMinThreads(out min1, out min2);
+            int minWorkerThreads, minCompletionPortThreads;
+            ThreadPool.GetMinThreads(out minWorkerThreads, out minCompletionPortThreads);
             // Only the completion-port minimum is raised to 100, and the worker minimum is kept.
             // This lets the pool create I/O threads at once, without its gradual injection delay,
             // when many sockets are active.
-            bool retval = ThreadPool.SetMinThreads(min1, 100);
-            ThreadPool.GetMinThreads(out min1, out min2);
-            Log.LogInfo(LogLevel.Info,"SetMinThreads returned {0}. Min worker threads {1} and completion port threads {2}",retval, min1, min2);
+            bool retval = ThreadPool.SetMinThreads(minWorkerThreads, 100);
+            ThreadPool.GetMinThreads(out minWorkerThreads, out minCompletionPortThreads);
+            Log.LogInfo(LogLevel.Info,"SetMinThreads returned {0}. Min worker threads {1} and completion port threads {2}",retval, minWorkerThreads, minCompletionPortThreads);
 
             sessionList = Hashtable.Synchronized(new Hashtable());
             configChangeDetector = new FileSystemWatcher();
@@ -128,13 +128,13 @@ namespace RenneDor
                 Log.LogInfo(LogLevel.Info,"Checking MaxPacketsOnPipe ...");
                 if (objMaxPacketsOnPipe != null)
                 {
-                    var md = (int) objMaxPacketsOnPipe;
+                    var maxPacketsOnPipe = (int) objMaxPacketsOnPipe;
                     // Zero or negative values are ignored, so maxNumberOfPacketsOnPipeDefined
                     // stays 0.
-                    if (md > 0)
+                    if (maxPacketsOnPipe > 0)
                     {
-                        maxNumberOfPacketsOnPipeDefined = md;
-                        Log.LogInfo(LogLevel.Info, "MaxPacketsOnPipe = " + md);
+                        maxNumberOfPacketsOnPipeDefined = maxPacketsOnPipe;
+                        Log.LogInfo(LogLevel.Info, "MaxPacketsOnPipe = " + maxPacketsOnPipe);
                     }
                 }
 
@@ -144,23 +144,23 @@ namespace RenneDor
             {
                 Log.LogInfo(LogLevel.Error,"ERROR unexpected error opening the Webmon registry key {0}, {1}",ex.Message,ex.StackTrace);
             }
-            configFilePath = Path.Combine("Data", this.CONFIG_FILE_NAME);
+            configFilePath = Path.Combine(Constants.DataFolder, this.CONFIG_FILE_NAME);
 
-            userPagesPath = Path.Combine("WebUI", "UserPages");
+            userPagesPath = Path.Combine(Constants.WebUIFolder, Constants.UserPagesFolder);
 
             // Without a registry path, every path resolves against the current directory. For
             // example, a running path of C:\svc gives C:\svc\Data\<config file> and
             // C:\svc\WebUI\UserPages.
             if (String.IsNullOrEmpty(runnningPath))
             {
-                configChangeDetector.Path = Path.Combine(Environment.CurrentDirectory, "Data");
+                configChangeDetector.Path = Path.Combine(Environment.CurrentDirectory, Constants.DataFolder);
                 configFilePath = Path.Combine(System.Environment.CurrentDirectory, configFilePath);
                 userPagesPath = Path.Combine(System.Environment.CurrentDirectory, userPagesPath);
                 logDataChangeDetector.Path = System.Environment.CurrentDirectory + Path.DirectorySeparatorChar;
             }
             else
             {
-                configChangeDetector.Path = Path.Combine(runnningPath,"Data");
+                configChangeDetector.Path = Path.Combine(runnningPath,Constants.DataFolder);
                 configFilePath = Path.Combine(runnningPath, configFilePath);
                 userPagesPath = Path.Combine(runnningPath, userPagesPath);
                 logDataChangeDetector.Path = runnningPath;
@@ -464,7 +464,7 @@ namespace RenneDor
                                 logPath = @"C:";
                             // Trailing backslashes are removed before the path is handed to the
                             // WPAD service. An empty log path becomes "C:" first.
-                            logPath = logPath.TrimEnd(new Char[] { '\\' });
+                            logPath = logPath.TrimEnd('\\');
                             try
                             {
                                 wpadServer = ( !Log.IsInitialized) ? new WPADWrapper(proxyConfiguration.PortNumber, proxyConfiguration.UseProxyAsIP, logDataChangeDetector.Path, "") : new WPADWrapper(proxyConfiguration.PortNumber, proxyConfiguration.UseProxyAsIP, logDataChangeDetector.Path, logPath);
@@ -495,14 +495,14 @@ namespace RenneDor
         private void StartListeners(ProxyConfiguration configuration)
         {
 
-            IPAddress hTTPListenerIP;
-            hTTPListenerIP = IPAddress.TryParse(configuration.ProxyInterface, out hTTPListenerIP)
-                ? hTTPListenerIP
-                : IPAddress.Parse(@"0.0.0.0");
+            IPAddress listenerIP;
+            listenerIP = IPAddress.TryParse(configuration.ProxyInterface, out listenerIP)
+                ? listenerIP
+                : IPAddress.Any;
 
             if (masterHTTPListener == null)
             {
-                masterHTTPListener = new MasterListener(hTTPListenerIP , configuration.PortNumber, false);
+                masterHTTPListener = new MasterListener(listenerIP , configuration.PortNumber, false);
                 masterHTTPListener.SessionBegins += OnHTTPSessionBegins;
 
                 if (!masterHTTPListener.StartListening())
@@ -513,7 +513,7 @@ namespace RenneDor
 
             if ((masterTransparentHTTPListener == null) && (configuration.IsTransparentProxyActive))
             {
-                masterTransparentHTTPListener = new MasterListener(hTTPListenerIP, configuration.TransparentProxyPort, true);
+                masterTransparentHTTPListener = new MasterListener(listenerIP, configuration.TransparentProxyPort, true);
                 masterTransparentHTTPListener.SessionBegins += OnHTTPSessionBegins;
 
                 if (!masterTransparentHTTPListener.StartListening())
@@ -526,7 +526,7 @@ namespace RenneDor
             {
                 if (configuration.ProxyInterface != "127.0.0.1" && configuration.ProxyInterface != "0.0.0.0")
                 {
-                    masterHTTPListenerLocal = new MasterListener(IPAddress.Parse(@"127.0.0.1"), configuration.PortNumber, false);
+                    masterHTTPListenerLocal = new MasterListener(IPAddress.Loopback, configuration.PortNumber, false);
                     Log.LogInfoID(LogLevel.Info, "MONITOR", "Created LOCAL listener for 127.0.0.1:{0}", configuration.PortNumber);
                 }
 

@@ -124,10 +124,8 @@ namespace RenneDor
             }
         }
 
-        public void AuthenticateSecureClientConnection(string cacheKeyForCertificate)
+        public void AuthenticateSecureClientConnection(string cacheKey)
         {
-            string cacheKey = cacheKeyForCertificate;
-
             Log.LogInfoID(LogLevel.Info, ownerID, "ProxySocket: AuthenticateSecureClientConnection... ");
             
             // Create an SSL stream for client.
@@ -179,7 +177,7 @@ namespace RenneDor
                     }
                     if (ee.InnerException != null && ee.InnerException.Message.Equals("An unknown error occurred while processing the certificate", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        LandeTroCertificateManager.CertificateManager.RemoveCertificateForAddress(cacheKey.ToString());
+                        LandeTroCertificateManager.CertificateManager.RemoveCertificateForAddress(cacheKey);
                     }
                     clientSsl.Close();
                 }

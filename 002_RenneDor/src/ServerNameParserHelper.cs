@@ -4,7 +4,7 @@ namespace RenneDor
     {
         internal byte[] GetHttpsAlert(ProtocolVersion version, AlertLevel level, AlertDescription description)
         {
-            return new byte[] { 21, version.major, version.minor, 0, 2, (byte)level, (byte)description };
+            return new byte[] { (byte)ContentType.alert, version.major, version.minor, 0, 2, (byte)level, (byte)description };
         }
     }
 }

@@ -89,7 +89,7 @@ namespace LandeTroCache
         public RetrieveResult RetrieveResource(string url, RequestCachability options, ref ResponseTransmittor transmittor)
         {
             if (url == null || options == null)
-                return 0;
+                return RetrieveResult.RETRIEVE_NOT_FOUND;
 
             lock (this)
             {
@@ -98,13 +98,13 @@ namespace LandeTroCache
                     Remove(url);
 
                 if (options.Method != "GET" || options.NoStore || options.HasAuthorization || options.ConditionalHeaders != null || !IsListed(url))
-                    return 0;
+                    return RetrieveResult.RETRIEVE_NOT_FOUND;
 
                 byte[] stored = Read(url);
                 int headLength;
                 HTTPResponseInfo2 head;
                 if (stored == null || (head = ReadHead(stored, stored.Length, out headLength)) == null)
-                    return 0;
+                    return RetrieveResult.RETRIEVE_NOT_FOUND;
 
                 Dictionary<string, string> headers = head.headers;
                 string cacheControl = RequestCachability.GetHeader(headers, "Cache-Control");
@@ -118,7 +118,7 @@ namespace LandeTroCache
                 string etag = RequestCachability.GetHeader(headers, "ETag");
                 string lastModified = RequestCachability.GetHeader(headers, "Last-Modified");
                 if (etag == null && lastModified == null)
-                    return 0;
+                    return RetrieveResult.RETRIEVE_NOT_FOUND;
 
                 transmittor = new ResponseTransmittor((etag != null ? "If-None-Match: " + etag + "\r\n" : "") +
                     (lastModified != null ? "If-Modified-Since: " + lastModified + "\r\n" : ""));
@@ -209,9 +209,9 @@ namespace LandeTroCache
         private bool Append(int dialog, PendingResponse response, byte[] data, int size)
         {
             response.Data.Write(data, 0, size);
-            long body = response.Data.Length - response.HeadLength;
-            bool complete = response.NoBody || (response.ContentLength >= 0 && body >= response.ContentLength);
-            if (response.Chunked && body >= 5)
+            long bodyLength = response.Data.Length - response.HeadLength;
+            bool complete = response.NoBody || (response.ContentLength >= 0 && bodyLength >= response.ContentLength);
+            if (response.Chunked && bodyLength >= 5)
             {
                 byte[] all = response.Data.GetBuffer();
                 complete = Encoding.ASCII.GetString(all, (int)response.Data.Length - 5, 5) == "0\r\n\r\n";
